@@ -29,7 +29,7 @@ internal static class MattKeeper
         // With no loaded definitions there is no name prefix to match, so the renderer search is
         // skipped.
         if (modded.Count == 0) return;
-        foreach (var o in Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<MeshRenderer>()))
+        foreach (var o in UnityEngine.Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<MeshRenderer>()))
         {
             var r = o?.TryCast<MeshRenderer>();
             if (r == null) continue;
