@@ -39,6 +39,25 @@ internal static class MattKeeper
         }
     }
 
+    static void Postfix()
+    {
+        try
+        {
+            // Every 30th frame: a drifted material is set back within a second or so. While the look
+            // switcher has paused it, nothing is touched.
+            if (++_frame % 30 != 0 || Paused) return;
+            // A new city (another native object) has new buildings to find; each city is scanned on
+            // its first few passes only, while its buildings appear, since a scan walks every renderer.
+            var city = CityData.Instance;
+            nint now = city != null ? city.Pointer : 0;
+            if (now != _city) { _city = now; _scans = 0; }
+            if (_scans < 5) { _scans++; Scan(); }
+            foreach (var m in Known)
+                if (m != null) Enforce(m);
+        }
+        catch (System.Exception e) { Plugin.Verbose("[matt] " + e.Message); }
+    }
+
     static void Enforce(Material m)
     {
         // Properties the shader lacks read as 0, which counts as already matt for every check

@@ -94,7 +94,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal readonly List<Component> Components = new();
+        internal List<Component> Components = new();
         private bool _active = true;
 
         public GameObject() : this("New Game Object") { }
@@ -143,7 +143,7 @@ namespace UnityEngine
         {
             foreach (var child in transform.Children.ToList()) Destroy(child.gameObject);
             transform.SetParent(null, false);
-            foreach (var c in Components) { c.WasCollected = true; }
+            foreach (var c in Components) Destroy(c);
         }
 
         /// <summary>The deep copy Instantiate makes: every object and component gets a twin, and
@@ -155,7 +155,7 @@ namespace UnityEngine
             {
                 var go = (GameObject)src.Copy();
                 map[src] = go;
-                go.Components.Clear();
+                go.Components = new List<Component>();
                 foreach (var c in src.Components)
                 {
                     var twin = (Component)c.Copy();
@@ -163,7 +163,7 @@ namespace UnityEngine
                     go.Components.Add(twin);
                     map[c] = twin;
                 }
-                go.transform.Children.Clear();
+                go.transform.Children = new List<Transform>();
                 go.transform.SetParentRaw(under);
                 foreach (var child in src.transform.Children) Copy(child.gameObject, go.transform);
                 return go;
@@ -202,7 +202,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        internal readonly List<Transform> Children = new();
+        internal List<Transform> Children = new();
         private Transform _parent;
 
         public Vector3 localPosition { get; set; }
@@ -426,14 +426,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-
-        // Copies made by Instantiate get bags of their own.
-        internal Material Detach()
-        {
-            _values = new Dictionary<string, object>(_values);
-            _keywords = new List<string>(_keywords);
-            return this;
-        }
     }
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }

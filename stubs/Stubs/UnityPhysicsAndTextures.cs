@@ -23,6 +23,11 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Kept apart from the other objects, since every ray walks them.
+        internal static readonly HashSet<Collider> Alive = new();
+        internal override void Attach(GameObject go) { base.Attach(go); Alive.Add(this); }
+        protected override void OnDestroy() => Alive.Remove(this);
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
@@ -70,8 +75,7 @@ namespace UnityEngine
         public const int AllLayers = -1;
 
         private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction triggers) =>
-            Object.FindObjectsOfType(new Il2CppSystem.Type(typeof(Collider))).OfType<Collider>()
-                .Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+            Collider.Alive.ToArray().Where(c => c.InScene && c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
                             && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
         /// <summary>One hit per collider the ray meets going in: the nearest face turned towards it.</summary>
