@@ -89,7 +89,8 @@ public static class Content
         {
             ["Tower"] = "Tower Block", ["Tower_description"] = "A tall block with a lift.",
             ["Bakery"] = "Bakery", ["Bakery_description"] = "Bread on the ground floor.",
-            ["Towering_Heights"] = "Towering Heights",
+            ["Towering_Heights"] = "Towering Heights", ["BoundaryCoastal01"] = "Sea wall",
+            ["BoundaryCoastal02"] = "Quay", ["BoundaryCorner01"] = "Sea wall corner",
         };
 
         // The sea, the city's controls, a camera and a player.
@@ -186,9 +187,9 @@ public static class Content
         return inBand > band / 3 && inBand < band * 2 / 3 && (x % 32) is > 8 and < 24;
     }
 
-    /// <summary>An edge piece: +z is out to sea. A block whose top is the street (y 0), reaching out to
-    /// seaEdge and down into the sea, with a walkway collider; a wall has a railing of thin posts
-    /// along its sea edge.</summary>
+    /// <summary>An edge piece: +z is out to sea. A block whose top is the street (y 0), from 10 m
+    /// inside the tile's middle out to seaEdge and down into the sea, with a walkway collider; a wall
+    /// has a railing of thin posts along its sea edge.</summary>
     private static void EdgePiece(string name, bool corner, float seaEdge, bool railing)
     {
         const float half = TileSize / 2f;
@@ -196,10 +197,11 @@ public static class Content
         var mat = new Material(Lit) { name = name + "_Mat" };
         mat.SetTexture("_BaseColorMap", Picture(name + "_Diffuse", 32, 32, (x, y) => new Color32(110, 110, 105, 255)));
         mat.SetFloat("_Smoothness", 0.2f);
-        var wall = Part(prefab, "Wall", Box(name + "_Wall", new Vector3(-half, -14, -half), new Vector3(half, 0, seaEdge)), mat);
+        float back = corner ? -half : -10f;
+        var wall = Part(prefab, "Wall", Box(name + "_Wall", new Vector3(-half, -14, back), new Vector3(half, 0, seaEdge)), mat);
         var walkway = wall.AddComponent<BoxCollider>();
-        walkway.center = new Vector3(0, -7, (seaEdge - half) / 2f);
-        walkway.size = new Vector3(TileSize, 14, seaEdge + half);
+        walkway.center = new Vector3(0, -7, (seaEdge + back) / 2f);
+        walkway.size = new Vector3(TileSize, 14, seaEdge - back);
         if (railing)
         {
             var rail = new MeshBuilder();
