@@ -22,7 +22,7 @@ public sealed class SessionOptions
     public int Height { get; set; } = 4;
     /// <summary>Called once the game's content is made, before it starts.</summary>
     public Action? OnContent { get; set; }
-    /// <summary>Called after every frame, with its number.</summary>
+    /// <summary>Called at the start of every frame, with its number (0 is the frame the load starts on).</summary>
     public Action<int>? OnFrame { get; set; }
 }
 
@@ -81,8 +81,8 @@ public static class Session
         int k = (frame - FirstKeyFrame) / 10;
         bool press = frame >= FirstKeyFrame && (frame - FirstKeyFrame) % 10 == 0 && k < options.Keys.Count;
         Input.SetFrame(press ? Chord(options.Keys[k]) : Array.Empty<KeyCode>());
-        SessionData.Instance.Update();
         options.OnFrame?.Invoke(frame);
+        SessionData.Instance.Update();
     }
 
     private static KeyCode[] Chord(string chord) => chord.Split('+').Select(part => part.Trim().ToLowerInvariant() switch
