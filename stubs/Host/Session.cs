@@ -111,7 +111,9 @@ public static class Session
                 var meta = t.GetCustomAttribute<BepInPlugin>();
                 if (meta == null) continue;
                 log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
-                ((BasePlugin)Activator.CreateInstance(t)!).Load();
+                var plugin = (BasePlugin)Activator.CreateInstance(t)!;
+                plugin.Load();
+                log.LogInfo($"[{meta.Name}] settings written to {plugin.Config.ConfigFilePath}");
             }
         }
     }
