@@ -18,8 +18,6 @@ public sealed class SessionOptions
     /// <summary>Key chords (e.g. ctrl+shift+9), pressed one at a time on later frames.</summary>
     public List<string> Keys { get; } = new();
     public Vector3? PlayerAt { get; set; }
-    public int Width { get; set; } = 5;
-    public int Height { get; set; } = 4;
     /// <summary>Called once the game's content is made, before it starts.</summary>
     public Action? OnContent { get; set; }
     /// <summary>Called at the start of every frame, with its number (0 is the frame the load starts on).</summary>
@@ -29,6 +27,8 @@ public sealed class SessionOptions
 public static class Session
 {
     public const int FirstKeyFrame = 400;
+    // The city's size in tiles.
+    private const int Width = 5, Height = 4;
 
     public static void Run(string gameDir, SessionOptions options)
     {
@@ -42,9 +42,9 @@ public static class Session
         Strings.LoadTextFiles();
         CityData.Instance.ParseFloorData();
 
-        var tiles = MakeCity(options.Width, options.Height);
+        var tiles = MakeCity(Width, Height);
         var saved = new List<(CityData.BuildingsData Building, List<string> Rooms)>();
-        foreach (var b in Generate(tiles, options.Width, options.Height))
+        foreach (var b in Generate(tiles, Width, Height))
         {
             var rooms = b.Floors.SelectMany(f => f.addresses).Where(a => a.preset != null)
                 .SelectMany(a => a.preset.roomConfigs.ToArray()).Select(r => r.name).ToList();
@@ -70,7 +70,7 @@ public static class Session
         constructor.loadingOperationActive = false;
 
         var player = Player.Instance;
-        player.SetPosition(options.PlayerAt ?? tiles[(options.Width / 2, options.Height / 2)].transform.position, Quaternion.identity);
+        player.SetPosition(options.PlayerAt ?? tiles[(Width / 2, Height / 2)].transform.position, Quaternion.identity);
         for (int frame = 1; frame <= options.Frames; frame++) Frame(frame, options);
         Console.WriteLine($"[Host] session over after {options.Frames} frames");
     }

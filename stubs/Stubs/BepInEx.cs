@@ -182,7 +182,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
 
-        public string SerializeValue(object value) => Convert.ToString(value, CultureInfo.InvariantCulture) is { } s && value is bool ? s.ToLowerInvariant() : Convert.ToString(value, CultureInfo.InvariantCulture);
+        public string SerializeValue(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         /// <summary>Text that can't be read as the setting's type leaves the value as it is.</summary>
         public void SetSerializedValue(string text)

@@ -279,7 +279,6 @@ public class CityConstructor : MonoBehaviour
     public static CityConstructor Instance { get; set; }
     public bool loadingOperationActive { get; set; }
     public bool isLoaded { get; set; }
-    public int loadState { get; set; }
     public string loadingStage { get; set; } = "";
 }
 

@@ -107,7 +107,6 @@ namespace UnityEngine
         public Transform transform => (Transform)Components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
         internal override bool InScene => activeInHierarchy;
@@ -146,22 +145,18 @@ namespace UnityEngine
             foreach (var c in Components) Destroy(c);
         }
 
-        /// <summary>The deep copy Instantiate makes: every object and component gets a twin, and
-        /// references inside the tree (levels of detail) point at the twins.</summary>
+        /// <summary>The deep copy Instantiate makes: every object and component gets a twin.</summary>
         internal static GameObject CopyTree(GameObject source, Transform parent)
         {
-            var map = new Dictionary<Object, Object>();
             GameObject Copy(GameObject src, Transform under)
             {
                 var go = (GameObject)src.Copy();
-                map[src] = go;
                 go.Components = new List<Component>();
                 foreach (var c in src.Components)
                 {
                     var twin = (Component)c.Copy();
                     twin.Attach(go);
                     go.Components.Add(twin);
-                    map[c] = twin;
                 }
                 go.transform.Children = new List<Transform>();
                 go.transform.SetParentRaw(under);
@@ -170,7 +165,6 @@ namespace UnityEngine
             }
             var root = Copy(source, parent);
             root.name = source.name + "(Clone)";
-            foreach (var c in map.Values.OfType<Component>()) c.Remap(map);
             return root;
         }
     }
@@ -184,8 +178,6 @@ namespace UnityEngine
         internal override bool InScene => _gameObject != null && _gameObject.activeInHierarchy;
 
         internal virtual void Attach(GameObject go) => _gameObject = go;
-        // A copied component's references into the original tree are pointed at the copies.
-        internal virtual void Remap(Dictionary<Object, Object> map) { }
 
         public T GetComponent<T>() where T : class => _gameObject.GetComponent<T>();
         public Il2CppReferenceArray<T> GetComponents<T>() where T : class => _gameObject.GetComponents<T>();
@@ -213,8 +205,6 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-
-        internal override void Remap(Dictionary<Object, Object> map) { }
 
         internal void SetParentRaw(Transform parent)
         {
@@ -331,29 +321,15 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
-        public float screenRelativeTransitionHeight;
         public Il2CppReferenceArray<Renderer> renderers;
     }
 
+    /// <summary>Nothing here draws at a distance, so no group has levels of detail to give or force.</summary>
     public class LODGroup : Component
     {
-        private LOD[] _lods = new LOD[0];
         public bool enabled { get; set; } = true;
-        public int ForcedLevel { get; private set; } = -1;
-        public LOD[] GetLODs() => (LOD[])_lods.Clone();
-        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
-        public void ForceLOD(int index) => ForcedLevel = index;
-
-        internal override void Remap(Dictionary<Object, Object> map)
-        {
-            _lods = _lods.Select(l => new LOD(l.screenRelativeTransitionHeight,
-                l.renderers?.Select(r => r != null && map.TryGetValue(r, out var twin) ? (Renderer)twin : r).ToArray())).ToArray();
-        }
+        public LOD[] GetLODs() => new LOD[0];
+        public void ForceLOD(int index) { }
     }
 
     public class Camera : Behaviour
@@ -425,7 +401,6 @@ namespace UnityEngine
         public Il2CppStringArray shaderKeywords => new(_keywords.ToArray());
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
