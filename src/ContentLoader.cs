@@ -301,10 +301,14 @@ internal static class ContentLoader
 
             // Floor layouts are replaced only when the file lists some, but basement layouts are
             // replaced even by an empty list, which leaves the building with no basement layouts.
+            // Without ReplaceBasementLayouts, the file's basement layouts go after the base's.
             if (def.ReplaceFloorLayouts && def.FloorLayouts.Count > 0)
                 preset.floorLayouts = BuildLayouts(def, def.FloorLayouts, preset.floorLayouts, "floor");
             if (def.ReplaceBasementLayouts)
                 preset.basementLayouts = BuildLayouts(def, def.BasementLayouts, preset.basementLayouts, "basement");
+            else
+                foreach (BuildingPreset.InteriorFloorSetting s in BuildLayouts(def, def.BasementLayouts, preset.basementLayouts, "basement"))
+                    preset.basementLayouts.Add(s);
             ApplyOverrides(preset, def.Overrides);
 
             // The exterior from the building's folder, if it has one.
