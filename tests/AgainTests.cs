@@ -42,7 +42,7 @@ public sealed class AgainTests : IClassFixture<TwoStarts>
         Assert.DoesNotContain("Settings carried over", _t.FirstLog);
         string cfg = File.ReadAllText(Path.Combine(config, "Alteno.sod.custombuildings.cfg"));
         Assert.Contains("ExteriorWindowMethod = Game", cfg);
-        Assert.Contains("ExteriorShine = 0", cfg);
+        Assert.Matches(new Regex(@"^ExteriorShine = 0\r?$", RegexOptions.Multiline), cfg);
     }
 
     [Fact]

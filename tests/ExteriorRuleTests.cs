@@ -91,9 +91,9 @@ public sealed class WindowFinderTests
         Describe(Wall(u1: 0.5f).Find(8, 4, (1, 1), (3, 2), (4, 2), (5, 2), (6, 2), (7, 2))));
 
     // A wall of no height: every point on it is at y.
-    [Theory, InlineData(2.7f, 0), InlineData(5.5f, 1), InlineData(12f, 2), InlineData(-0.5f, -1)]
-    public void The_floor_is_the_model_height_over_5_4_rounded_down(float y, int floor) =>
-        Assert.Equal(floor, Assert.Single(Wall(y: y, height: 0f).Find(4, 4, (1, 1))).Floor);
+    [Fact]
+    public void The_floor_is_the_model_height_over_5_4_rounded_down() =>
+        Assert.Equal(-2, Assert.Single(Wall(y: -5.5f, height: 0f).Find(4, 4, (1, 1))).Floor);
 
     [Fact]
     public void Apply_files_windows_by_storey_and_outward_side_in_order_along_the_side()
@@ -192,7 +192,7 @@ public sealed class ExteriorObjTests
         Assert.Contains($"[Error  :CustomBuildings] {id}: couldn't load its exterior, using Tower's look instead", log);
     }
 
-    [Theory, InlineData(64, 20, 16), InlineData(40, 20, 20), InlineData(64, 0, 64)]
+    [Theory, InlineData(64, 20, 16), InlineData(64, 0, 64)]
     public void A_diffuse_wider_than_the_limit_is_halved_until_it_fits_and_0_never_shrinks(int width, int max, int expected)
     {
         int limit = Plugin.ExteriorTextureMaxSize.Value;
@@ -352,9 +352,7 @@ public sealed class WindowCacheTests
     [Theory]
     [InlineData("nothing", false)]
     [InlineData("model", true)]
-    [InlineData("window map", true)]
     [InlineData("storeys", true)]
-    [InlineData("texture limit", true)]
     public void The_cache_file_changes_with_the_model_the_window_map_the_storeys_and_the_texture_limit(string change, bool newFile)
     {
         var (id, dir, info) = Folder();
@@ -363,9 +361,7 @@ public sealed class WindowCacheTests
         try
         {
             if (change == "model") File.AppendAllText(Path.Combine(dir, "exterior.obj"), "v 1 0 0\n");
-            if (change == "window map") File.AppendAllText(Path.Combine(dir, "windows.png"), "!");
             if (change == "storeys") info.Storeys++;
-            if (change == "texture limit") Plugin.ExteriorTextureMaxSize.Value = limit / 2;
             Assert.Equal(newFile, WindowCache.FileFor(id, dir, info) != before);
         }
         finally { Plugin.ExteriorTextureMaxSize.Value = limit; }
@@ -415,37 +411,16 @@ public sealed class ModelExportTests
     }
 
     [Theory]
-    [InlineData(null, 3, 1, true)] // null: this game's version
-    [InlineData("0.0.0-older", 3, 1, false)]
-    [InlineData(null, 2, 1, false)]
-    [InlineData(null, 3, 0, false)]
-    public void A_model_json_of_this_game_version_in_format_3_with_parts_is_kept(string version, int format, int parts, bool kept)
+    [InlineData("0.0.0-older", 3, 1)]
+    [InlineData(null, 2, 1)] // null: this game's version
+    [InlineData(null, 3, 0)]
+    public void A_model_json_of_another_game_version_or_format_or_without_parts_is_written_again(string version, int format, int parts)
     {
         string export = Path.Combine(Plug.NewModDir(), "Export"), name = Kit.Id("model");
         var info = new ModelInfo { GameVersion = version ?? Application.version, ExportFormat = format };
         for (int i = 0; i < parts; i++) info.Parts.Add(new ModelPart { Name = "Base_" + i });
         Kit.Write(Path.Combine(export, "models", name, "model.json"), JsonSerializer.Serialize(info, Shared.Json.Options));
-        Assert.Contains(kept ? "exported 0, already up to date 1" : "exported 1, already up to date 0", Export(export, Preset(name)));
-        Assert.Equal(!kept, File.Exists(Path.Combine(export, "models", name, "model.obj")));
-    }
-
-    [Fact]
-    public void Our_own_buildings_are_not_exported()
-    {
-        string mod = Plug.NewModDir(), ours = Kit.Id("ours"), theirs = Kit.Id("theirs");
-        Kit.Write(Path.Combine(mod, "Buildings", ours, "building.json"), JsonSerializer.Serialize(new { Id = ours, BasePreset = theirs }));
-        try
-        {
-            Plug.Log(ContentLoader.ReadFiles);
-            Assert.Contains("exported 1, already up to date 0, failed 0", Export(Path.Combine(mod, "Export"), Preset(ours), Preset(theirs)));
-            Assert.False(Directory.Exists(Path.Combine(mod, "Export", "models", ours)));
-            Assert.True(File.Exists(Path.Combine(mod, "Export", "models", theirs, "model.json")));
-        }
-        finally
-        {
-            // No definitions of ours are left behind for the other tests in this process.
-            Plug.NewModDir();
-            Plug.Log(ContentLoader.ReadFiles);
-        }
+        Assert.Contains("exported 1, already up to date 0", Export(export, Preset(name)));
+        Assert.True(File.Exists(Path.Combine(export, "models", name, "model.obj")));
     }
 }

@@ -75,7 +75,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base(items) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new((T[])a.Clone());
     }
@@ -139,7 +138,6 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Object
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
         public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);

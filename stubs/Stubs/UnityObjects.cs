@@ -11,7 +11,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, DontUnloadUnusedAsset = 32 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -108,7 +108,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
         internal override bool InScene => activeInHierarchy;
 
         public void SetActive(bool value) => _active = value;
@@ -201,7 +200,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
@@ -237,7 +236,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
@@ -268,7 +267,8 @@ namespace UnityEngine
         }
     }
 
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    // Only copied from one renderer to another, so no value is named.
+    public enum MotionVectorGenerationMode { }
 
     public class Renderer : Component
     {
@@ -403,7 +403,7 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0, Quads = 2 }
 
     /// <summary>A mesh kept as CPU arrays; always readable.</summary>
     public class Mesh : Object
@@ -517,7 +517,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306,
     }
 
@@ -554,11 +554,12 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided = 8 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    // 0, the default, is 16-bit indices.
+    public enum IndexFormat { UInt32 = 1 }
+    public enum ShadowCastingMode { On = 1 }
+    public enum LightProbeUsage { BlendProbes = 1 }
+    public enum ReflectionProbeUsage { BlendProbes = 1 }
+    public enum VertexAttribute { Position, Normal, TexCoord0, TexCoord1, TexCoord2, TexCoord3 }
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
 
     public struct SubMeshDescriptor

@@ -11,7 +11,7 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1, Collide }
 
     public struct RaycastHit
     {
@@ -160,11 +160,12 @@ namespace UnityEngine
         }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    // 0, the default, is repeat.
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
 
     public class Texture : Object
     {
@@ -186,7 +187,6 @@ namespace UnityEngine
     {
         private bool _mips;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -316,8 +316,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4 }
+    public enum GraphicsFormat { R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4 }
 
     [Flags]
-    public enum TextureCreationFlags { None = 0, MipChain = 1 }
+    public enum TextureCreationFlags { MipChain = 1 }
 }
