@@ -362,7 +362,7 @@ public class StairsFieldRuleTests
     private static readonly TypeConverter Converter = TypeDescriptor.GetProperties(typeof(BuildingOverrides))["StairsFrom"]!.Converter;
 
     [Fact]
-    public void The_choices_are_suggested_but_not_required()
+    public void The_choices_are_suggested()
     {
         var saved = StairsSourceConverter.Choices.ToList();
         StairsSourceConverter.Choices.Clear();
