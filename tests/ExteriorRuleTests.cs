@@ -353,18 +353,13 @@ public sealed class WindowCacheTests
     [InlineData("nothing", false)]
     [InlineData("model", true)]
     [InlineData("storeys", true)]
-    public void The_cache_file_changes_with_the_model_the_window_map_the_storeys_and_the_texture_limit(string change, bool newFile)
+    public void The_cache_file_changes_with_the_model_and_the_storeys(string change, bool newFile)
     {
         var (id, dir, info) = Folder();
         string before = WindowCache.FileFor(id, dir, info);
-        int limit = Plugin.ExteriorTextureMaxSize.Value;
-        try
-        {
-            if (change == "model") File.AppendAllText(Path.Combine(dir, "exterior.obj"), "v 1 0 0\n");
-            if (change == "storeys") info.Storeys++;
-            Assert.Equal(newFile, WindowCache.FileFor(id, dir, info) != before);
-        }
-        finally { Plugin.ExteriorTextureMaxSize.Value = limit; }
+        if (change == "model") File.AppendAllText(Path.Combine(dir, "exterior.obj"), "v 1 0 0\n");
+        if (change == "storeys") info.Storeys++;
+        Assert.Equal(newFile, WindowCache.FileFor(id, dir, info) != before);
     }
 
     [Fact]
