@@ -210,7 +210,7 @@ internal static class EdgeModel
             {
                 case "g":
                 case "o": obj = t.Length > 1 ? t[1] : ""; break;
-                case "usemtl": mat = t.Length > 1 ? t[1] : ""; break;
+                case "usemtl": mat = t.Length > 1 ? line.Substring(6).Trim() : ""; break;
                 case "v": pos.Add(Fix(float.Parse(t[1], an), float.Parse(t[2], an), float.Parse(t[3], an), true)); break;
                 case "vt": uvs.Add(new Vector2(float.Parse(t[1], an), t.Length > 2 ? float.Parse(t[2], an) : 0f)); break;
                 case "vn": nrm.Add(Fix(float.Parse(t[1], an), float.Parse(t[2], an), float.Parse(t[3], an), false).normalized); break;

@@ -93,8 +93,8 @@ internal static class EdgeStarterExport
         foreach (var r in geom.GetComponentsInChildren<MeshRenderer>(true))
         {
             // Renderers are identified by their native pointer, because that is how the LOD set is
-            // keyed.
-            if (r != null && !lodOut.Contains(((Il2CppObjectBase)r).Pointer)) renderers.Add(r);
+            // keyed. Hidden parts are left out, as the pier's are.
+            if (r != null && r.gameObject.activeInHierarchy && !lodOut.Contains(((Il2CppObjectBase)r).Pointer)) renderers.Add(r);
         }
         if (pier != null)
             renderers.AddRange(pier.GetComponentsInChildren<MeshRenderer>(true).Where(r => r != null && r.gameObject.activeInHierarchy));
@@ -114,7 +114,7 @@ internal static class EdgeStarterExport
         var names = new Dictionary<nint, string>();
         var tex = new Dictionary<nint, string>();
         var info = new ModelInfo();
-        int vOff = 1, objs = 0, tris = 0;
+        int vOff = 1, tOff = 1, nOff = 1, objs = 0, tris = 0;
         foreach (var r in renderers)
         {
             var filter = r.GetComponent<MeshFilter>();
@@ -139,7 +139,7 @@ internal static class EdgeStarterExport
                 obj.Append("v ").Append(F(-w.x)).Append(' ').Append(F(w.y)).Append(' ').Append(F(w.z)).Append('\n');
             }
             // UVs and normals are written only when they match the vertex count one to one, since
-            // faces reuse the position index for them.
+            // faces reuse the position's local index for them.
             bool hasU = md.Uv != null && md.Uv.Length == md.Pos.Length;
             bool hasN = md.Nrm != null && md.Nrm.Length == md.Pos.Length;
             if (hasU) foreach (var t in md.Uv) { obj.Append("vt ").Append(F(t.x)).Append(' ').Append(F(t.y)).Append('\n'); }
@@ -168,20 +168,22 @@ internal static class EdgeStarterExport
                     {
                         // OBJ indices are 1-based and global to the file, so each object's local
                         // index k is shifted by vOff, the count of vertices written so far plus
-                        // one.
+                        // one; UVs and normals by tOff and nOff, their own counts, since an
+                        // earlier object may have written none.
                         int idx = vOff + k;
                         obj.Append(' ').Append(idx);
-                        // With normals but no UVs this writes "i//i", the OBJ form for an empty
-                        // texture slot; positions, UVs and normals share one index because they
-                        // are emitted in parallel.
-                        if (hasU | hasN) { obj.Append('/').Append(hasU ? idx.ToString(Inv) : ""); }
-                        if (hasN) obj.Append('/').Append(idx);
+                        // With normals but no UVs this writes "i//n", the OBJ form for an empty
+                        // texture slot.
+                        if (hasU | hasN) { obj.Append('/').Append(hasU ? (tOff + k).ToString(Inv) : ""); }
+                        if (hasN) obj.Append('/').Append(nOff + k);
                     }
                     obj.Append('\n');
                     tris++;
                 }
             }
             vOff += md.Pos.Length;
+            if (hasU) tOff += md.Pos.Length;
+            if (hasN) nOff += md.Pos.Length;
         }
         // Returns before writing anything, so the stamp stays absent and the next load tries
         // again; the folder has already been emptied by then.

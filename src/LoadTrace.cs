@@ -143,9 +143,10 @@ namespace CustomBuildings
                     loaded = constructor.isLoaded;
                 }
                 catch { }
-                // When the city has finished loading, _lastCount is reset. The next load's first
-                // report then counts as progress and not as a stall.
-                if (!loading && loaded)
+                // When no load is running (finished, or none started yet), nothing is reported and
+                // _lastCount is reset. The next load's first report then counts as progress and
+                // not as a stall.
+                if (!loading)
                 {
                     _lastCount = -1;
                     return;

@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace CustomBuildings
 {
@@ -22,6 +23,7 @@ namespace CustomBuildings
             public Color Emissive, BaseColor;
             public float Smoothness, SmoothMin, SmoothMax, Metallic, MetalMin, MetalMax;
             public Texture Mask, Normal, Emission;
+            public Il2CppStringArray Keywords;
         }
         /// <summary>
         /// Materials are keyed by their native pointer. The same shared material seen through many
@@ -67,16 +69,18 @@ namespace CustomBuildings
                         Emissive = m.GetColor("_EmissiveColor"), BaseColor = m.GetColor("_BaseColor"),
                         Smoothness = m.GetFloat("_Smoothness"), SmoothMin = m.GetFloat("_SmoothnessRemapMin"), SmoothMax = m.GetFloat("_SmoothnessRemapMax"),
                         Metallic = m.GetFloat("_Metallic"), MetalMin = m.GetFloat("_MetallicRemapMin"), MetalMax = m.GetFloat("_MetallicRemapMax"),
-                        Mask = m.GetTexture("_MaskMap"), Normal = m.GetTexture("_NormalMap"), Emission = m.GetTexture("_EmissiveColorMap") };
+                        Mask = m.GetTexture("_MaskMap"), Normal = m.GetTexture("_NormalMap"), Emission = m.GetTexture("_EmissiveColorMap"),
+                        Keywords = m.shaderKeywords };
                 // Every mode first puts back the saved values, so modes do not add up on top of
                 // each other. Example: 3 then 2 gives glow off with the original colour.
                 m.SetColor("_EmissiveColor", s.Emissive); m.SetColor("_BaseColor", s.BaseColor);
                 m.SetFloat("_Smoothness", s.Smoothness); m.SetFloat("_SmoothnessRemapMin", s.SmoothMin); m.SetFloat("_SmoothnessRemapMax", s.SmoothMax);
                 m.SetFloat("_Metallic", s.Metallic); m.SetFloat("_MetallicRemapMin", s.MetalMin); m.SetFloat("_MetallicRemapMax", s.MetalMax);
                 m.SetTexture("_MaskMap", s.Mask); m.SetTexture("_NormalMap", s.Normal); m.SetTexture("_EmissiveColorMap", s.Emission);
-                // Every mode, including 1, switches the mask keyword on and the normal-map keyword
-                // off. Only mode 5 switches the normal map back on.
-                m.EnableKeyword("_MASKMAP"); m.DisableKeyword("_NORMALMAP");
+                m.shaderKeywords = s.Keywords;
+                // Every mode but 1 switches the mask keyword on and the normal-map keyword off.
+                // Only mode 5 switches the normal map back on.
+                if (mode != 1) { m.EnableKeyword("_MASKMAP"); m.DisableKeyword("_NORMALMAP"); }
                 switch (mode)
                 {
                     case 2: m.SetColor("_EmissiveColor", Color.black); m.DisableKeyword("_EMISSIVECOLORMAP"); break;

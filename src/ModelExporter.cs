@@ -132,6 +132,8 @@ internal static class ModelExporter
         // OBJ indices are 1-based and global across the file. After a part with 24 vertices, the
         // next part's vertex 0 is written as index 25.
         var vBase = 1;
+        var tBase = 1;
+        var nBase = 1;
         var objCount = 0;
         // for every LOD group only one detail level is exported (the most detailed readable one)
         var hidden = PickLods(bp.prefab, info);
@@ -168,7 +170,7 @@ internal static class ModelExporter
                 max = System.Numerics.Vector3.Max(max, new System.Numerics.Vector3(-tw.x, tw.y, tw.z));
             }
             // UVs and normals are written only when there is exactly one per position. Otherwise
-            // the shared face index would point past or into the wrong entries.
+            // the face's local index would point past or into the wrong entries.
             var hasUv = data.Uv != null && data.Uv.Length == data.Pos.Length;
             if (hasUv)
                 foreach (var uv in data.Uv!)
@@ -226,12 +228,12 @@ internal static class ModelExporter
                         var idx = vBase + k;
                         obj.Append(' ').Append(idx);
                         // The OBJ face syntax is v, v/vt, v//vn or v/vt/vn. The empty slot keeps
-                        // "v//vn" when only normals exist. UV and normal indices equal the vertex
-                        // index because all three are written one per vertex.
+                        // "v//vn" when only normals exist. UV and normal indices count from their
+                        // own bases, since an earlier part may have written none.
                         if (hasUv || hasN)
-                            obj.Append('/').Append(hasUv ? idx.ToString(Inv) : "");
+                            obj.Append('/').Append(hasUv ? (tBase + k).ToString(Inv) : "");
                         if (hasN)
-                            obj.Append('/').Append(idx);
+                            obj.Append('/').Append(nBase + k);
                     }
                     obj.Append('\n');
                     tris++;
@@ -240,6 +242,8 @@ internal static class ModelExporter
             // This must be advanced after all of the part's faces are written, or later parts
             // would point at the wrong vertices.
             vBase += data.Pos.Length;
+            if (hasUv) tBase += data.Pos.Length;
+            if (hasN) nBase += data.Pos.Length;
             info.Parts.Add(new ModelPart { Name = objName, Vertices = data.Pos.Length, Triangles = tris, IsBase = isBase });
         }
         // A model with no parts is an error rather than an empty export. This gets it a fail

@@ -30,9 +30,10 @@ internal static class PierRailing
     /// </summary>
     private static readonly HashSet<IntPtr> OurMeshes = [];      // never cut twice
     /// <summary>
-    /// Per opening, meshes that had nothing to cut or could not be read are skipped on later
-    /// passes. The key is the native pointer, so one shared mesh counts once however many filters
-    /// use it.
+    /// Per opening, meshes that could not be read are skipped on later passes, keyed by their
+    /// native pointer, so one shared mesh counts once however many filters use it. A filter or
+    /// collider whose mesh had nothing to cut where it stands is keyed by its own pointer, since the
+    /// same mesh placed elsewhere may reach the opening.
     /// </summary>
     private static readonly HashSet<(Opening, IntPtr)> Checked = [];
     private static float _lastRefresh;
@@ -194,7 +195,7 @@ internal static class PierRailing
         foreach (var f in Candidates(o))
         {
             var mesh = f?.sharedMesh;
-            if (mesh == null || OurMeshes.Contains(mesh.Pointer) || Checked.Contains((o, mesh.Pointer))) continue;
+            if (mesh == null || OurMeshes.Contains(mesh.Pointer) || Checked.Contains((o, mesh.Pointer)) || Checked.Contains((o, f.Pointer))) continue;
             if (o.Exclude != null && f.transform.IsChildOf(o.Exclude)) continue;
             if (o.Within != null && !f.transform.IsChildOf(o.Within)) continue;
             var mr = f.GetComponent<MeshRenderer>();
@@ -220,7 +221,7 @@ internal static class PierRailing
             }
             if (cut == null)
             {
-                Checked.Add((o, mesh.Pointer));
+                Checked.Add((o, f.Pointer));
                 if (log)
                 {
                     meshNotes.Add($"nothing to cut in {Path(f.transform)} ({Near(mesh, f.transform, mr, o)})");
@@ -244,14 +245,14 @@ internal static class PierRailing
             var mesh = mc?.sharedMesh;
             // Disabled colliders and meshes made here are left alone.
             if (mesh == null || OurMeshes.Contains(mesh.Pointer) || !mc.enabled ||
-                Checked.Contains((o, mesh.Pointer))) continue;
+                Checked.Contains((o, mesh.Pointer)) || Checked.Contains((o, mc.Pointer))) continue;
             if (o.Exclude != null && mc.transform.IsChildOf(o.Exclude)) continue;
             if (o.Within != null && !mc.transform.IsChildOf(o.Within)) continue;
             int t;
             Mesh cut;
             try { cut = CutMesh(mesh, mc.transform, o, out t); colliderTris += t; }
             catch (Exception e) { meshNotes.Add($"collider {mc.gameObject.name}: {e.Message}"); continue; }
-            if (cut == null) { Checked.Add((o, mesh.Pointer)); continue; }
+            if (cut == null) { Checked.Add((o, mc.Pointer)); continue; }
             OurMeshes.Add(cut.Pointer);
             mc.sharedMesh = null;
             mc.sharedMesh = cut;
@@ -382,8 +383,8 @@ internal static class PierRailing
             }
             tris.Add(t2.ToArray());
         }
-        // Null means nothing was cut. The caller then records the mesh in Checked rather than
-        // swapping it.
+        // Null means nothing was cut. The caller then records the filter or collider in Checked
+        // rather than swapping its mesh.
         if (cut == 0) return null;
         var n = new Mesh { name = mesh.name + "_pier" };
         // Past this count the vertices no longer fit a 16-bit index, so 32-bit indices are used.

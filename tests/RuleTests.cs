@@ -441,6 +441,29 @@ public class PierRuleTests
         Assert.True(m.GapA1 > Math.Max(landing.A0, landing.A1), $"gap ends at {m.GapA1}, inside the landing");
     }
 
+    [Fact]
+    public void A_railing_mesh_shared_with_a_section_beside_the_opening_is_still_cut_where_it_crosses_it()
+    {
+        // A 2 m section, 1.1 m high on the edge: one ending just short of the opening, one across it.
+        var section = new Mesh { vertices = new[] { new Vector3(0, 0, 0), new Vector3(2, 0, 0), new Vector3(2, 1.1f, 0), new Vector3(0, 1.1f, 0) }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
+        var wall = new GameObject("wall");
+        GameObject Place(float x)
+        {
+            var go = new GameObject("section");
+            go.transform.SetParent(wall.transform, false);
+            go.transform.localPosition = new Vector3(600f + x, 0f, 600f);
+            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshCollider>().sharedMesh = go.AddComponent<MeshFilter>().sharedMesh = section;
+            return go;
+        }
+        Place(-1.1f);
+        var across = Place(0.5f);
+        var opening = new PierRailing.Opening { Name = "gap", Origin = new Vector3(600f, 0f, 600f), Right = Vector3.right, Out = Vector3.forward, A0 = 1f, A1 = 2f, TopY = 0.5f, YHi = 2f, Within = wall.transform };
+        Plug.Log(() => PierRailing.Apply(opening, false));
+        Assert.NotSame(section, across.GetComponent<MeshFilter>().sharedMesh);
+        Assert.NotSame(section, across.GetComponent<MeshCollider>().sharedMesh);
+    }
+
     [Theory]
     [InlineData("#FF8000", 1f, 0.502f, 0f), InlineData("0FF8000", 0.5f, 0.5f, 0.5f), InlineData("#FF80", 0.5f, 0.5f, 0.5f)]
     [InlineData("#GG8000", 0.5f, 0.5f, 0.5f), InlineData(null, 0.5f, 0.5f, 0.5f)]

@@ -20,7 +20,7 @@ public static class Scenarios
     public static void Plain(string gameDir) => Session.Run(gameDir, new SessionOptions());
 
     /// <summary>The town the TownTests read: a player in the sea by the pier, the probe and the look
-    /// switcher pressed, a room type another mod added, a preset cache entry taken over before the
+    /// switcher pressed (and set back to normal at the end), a room type another mod added, a preset cache entry taken over before the
     /// load, and an exterior material drifting before and while the look switcher pauses the keeper.</summary>
     public static void Town(string gameDir)
     {
@@ -39,6 +39,9 @@ public static class Scenarios
             if (frame == 200 || frame == 415) Exterior("cb_Glass").SetFloat("_Metallic", 0.8f);
             if (frame == 230) Fact("metal after drift", Exterior("cb_Glass").GetFloat("_Metallic"));
             if (frame == 600) Fact("metal after paused drift", Exterior("cb_Glass").GetFloat("_Metallic"));
+            if (frame == 405) Fact("keywords before look", string.Join(" ", Exterior("cb_Glass").shaderKeywords));
+            if (frame == 620) Input.SetFrame(new[] { KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.Alpha1 });
+            if (frame == 621) Fact("keywords after look 1", string.Join(" ", Exterior("cb_Glass").shaderKeywords));
         };
         Session.Run(gameDir, options);
 

@@ -70,6 +70,16 @@ public sealed class TownTests
 
     private void Logged(string text) => Assert.Contains(text, _run.Log);
 
+    /// <summary>Every index in the OBJ file's faces points at a position, UV or normal it holds.</summary>
+    private void FacesPointAtWhatIsWritten(string obj)
+    {
+        var lines = _run.File(obj).Split('\n').Select(l => l.Split(' ')).ToList();
+        int[] counts = new[] { "v", "vt", "vn" }.Select(k => lines.Count(t => t[0] == k)).ToArray();
+        foreach (var corner in lines.Where(t => t[0] == "f").SelectMany(t => t.Skip(1)).Select(c => c.Split('/')))
+            for (int i = 0; i < corner.Length; i++)
+                if (corner[i].Length > 0) Assert.InRange(int.Parse(corner[i]), 1, counts[i]);
+    }
+
     [Fact]
     public void Start_carries_the_settings_over_reads_the_content_and_patches()
     {
@@ -146,6 +156,8 @@ public sealed class TownTests
         foreach (var file in new[] { "model.obj", "model.mtl", "model.json", "tex0.png", "windowmap.png" })
             Assert.True(File.Exists(Path.Combine(models, "Tower", file)), file);
         Assert.False(Directory.Exists(Path.Combine(models, "cb_Tower2")));
+        // The edge piece's railing, before its wall, has no UVs.
+        FacesPointAtWhatIsWritten("Export/models/BoundaryCoastal01/model.obj");
         Logged("Building models: exported 5, already up to date 0, failed 0");
     }
 
@@ -170,6 +182,8 @@ public sealed class TownTests
     public void Look_switcher_changes_our_exterior_materials()
     {
         Logged("[look] no glow (emission off) on 1 custom exterior part(s)");
+        Logged("[look] normal on 1 custom exterior part(s)");
+        Assert.Equal(_run.Facts["keywords before look"], _run.Facts["keywords after look 1"]);
     }
 
     [Fact]
@@ -209,6 +223,7 @@ public sealed class TownTests
         Assert.Matches(@"\[edge\] cb_Wall on tile \(\d, \d\): own model in \(2 parts, 6 triangles\); game's wall hidden", _run.Log);
         foreach (var file in new[] { "model.obj", "model.mtl", "starter.json" })
             Assert.True(File.Exists(Path.Combine(_run.ModDir, "Export", "edge", "cb_Pier", file)), file);
+        FacesPointAtWhatIsWritten("Export/edge/cb_Pier/model.obj");
         Assert.False(Directory.Exists(Path.Combine(_run.ModDir, "Export", "edge", "cb_Wall")));
     }
 

@@ -189,7 +189,7 @@ public static class Content
 
     /// <summary>An edge piece: +z is out to sea. A block whose top is the street (y 0), from 10 m
     /// inside the tile's middle out to seaEdge and down into the sea, with a walkway collider; a wall
-    /// has a railing of thin posts along its sea edge.</summary>
+    /// has a railing of thin posts along its sea edge, made first and plain (no UVs).</summary>
     private static void EdgePiece(string name, bool corner, float seaEdge, bool railing)
     {
         const float half = TileSize / 2f;
@@ -198,10 +198,6 @@ public static class Content
         mat.SetTexture("_BaseColorMap", Picture(name + "_Diffuse", 32, 32, (x, y) => new Color32(110, 110, 105, 255)));
         mat.SetFloat("_Smoothness", 0.2f);
         float back = corner ? -half : -10f;
-        var wall = Part(prefab, "Wall", Box(name + "_Wall", new Vector3(-half, -14, back), new Vector3(half, 0, seaEdge)), mat);
-        var walkway = wall.AddComponent<BoxCollider>();
-        walkway.center = new Vector3(0, -7, (seaEdge + back) / 2f);
-        walkway.size = new Vector3(TileSize, 14, seaEdge - back);
         if (railing)
         {
             var rail = new MeshBuilder();
@@ -211,8 +207,13 @@ public static class Content
             var railMat = new Material(Lit) { name = name + "_Railing" };
             railMat.SetTexture("_BaseColorMap", Picture(name + "_RailingColour", 8, 8, (x, y) => new Color32(40, 42, 44, 255)));
             var r = Part(prefab, "Railing", rail.ToMesh(name + "_Railing"), railMat);
+            r.GetComponent<MeshFilter>().sharedMesh.uv = new Vector2[0];
             r.AddComponent<MeshCollider>().sharedMesh = r.GetComponent<MeshFilter>().sharedMesh;
         }
+        var wall = Part(prefab, "Wall", Box(name + "_Wall", new Vector3(-half, -14, back), new Vector3(half, 0, seaEdge)), mat);
+        var walkway = wall.AddComponent<BoxCollider>();
+        walkway.center = new Vector3(0, -7, (seaEdge + back) / 2f);
+        walkway.size = new Vector3(TileSize, 14, seaEdge - back);
         var p = Preset<BuildingPreset>(name);
         AssetLoader.Instance.allPresets.Remove(p);
         AssetLoader.Instance.allBuildingData.Add(p);

@@ -398,7 +398,7 @@ namespace UnityEngine
         public string[] GetTexturePropertyNames() =>
             shader == null ? new string[0] : shader.Properties.Where(p => p.Value == ShaderPropertyKind.Texture).Select(p => p.Key).ToArray();
 
-        public Il2CppStringArray shaderKeywords => new(_keywords.ToArray());
+        public Il2CppStringArray shaderKeywords { get => new(_keywords.ToArray()); set => _keywords = new List<string>(value); }
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
