@@ -199,13 +199,13 @@ internal static class PierBuilder
         // and last = 378, Position 25 gives a target of 94.5.
         var target = first + (last - first) * Mathf.Clamp(def.Position, 0f, 100f) / 100f;
         var onPlatform = def.AttachTo == PierAttach.Platform;
-        var platforms = onSide.Where(p => p.preset.presetName == "BoundaryCoastal02").ToList();
+        var platforms = onSide.Where(p => p.preset.presetName == GameEdgePieces.Platform).ToList();
         if (onPlatform && platforms.Count == 0)
         {
             Plugin.L.LogInfo($"[pier] {def.Name}: this city has no platform on the {def.Side} side; the pier goes on the wall instead");
             onPlatform = false;
         }
-        var candidates = onPlatform ? platforms : onSide.Where(p => p.preset.presetName == "BoundaryCoastal01").ToList();
+        var candidates = onPlatform ? platforms : onSide.Where(p => p.preset.presetName == GameEdgePieces.Wall).ToList();
         if (candidates.Count == 0)
             candidates = onSide;
         var piece = forced ?? candidates.OrderBy(p => Math.Abs(Along(p.transform.position) - target)).First();
@@ -217,7 +217,7 @@ internal static class PierBuilder
             // 0 is half a tile to the left, and 100 is half a tile to the right.
             target = pieceAlong + (Mathf.Clamp(def.Position, 0f, 100f) / 100f - 0.5f) * tileSize;
         }
-        if (!onPlatform && piece.preset.presetName == "BoundaryCoastal02")
+        if (!onPlatform && piece.preset.presetName == GameEdgePieces.Platform)
         {
             Plugin.L.LogInfo($"[pier] {def.Name}: this side has only platforms here, so the pier goes on the nearest platform");
             onPlatform = true;
@@ -386,20 +386,20 @@ internal static class PierBuilder
         var gameRailing = false;
         foreach (var kv in colours)
         {
-            var mesh = new MeshBuilder();
+            var builder = new MeshBuilder();
             foreach (var box in layout.Boxes.Where(q => q.Part == kv.Key && q.Visible))
             {
-                mesh.AxisBox(Pt(box.A0, box.U0, box.Y0), Pt(box.A1, box.U1, box.Y1));
+                builder.AxisBox(Pt(box.A0, box.U0, box.Y0), Pt(box.A1, box.U1, box.Y1));
                 parts++;
             }
             foreach (var ramp in layout.Ramps.Where(q => q.Part == kv.Key && q.Visible))
-                mesh.Ramp(Pt(ramp.A0, ramp.U0, ramp.Y0), Pt(ramp.A1, ramp.U1, ramp.Y1), ramp.Width, ramp.Thick);
-            if (mesh.Empty)
+                builder.Ramp(Pt(ramp.A0, ramp.U0, ramp.Y0), Pt(ramp.A1, ramp.U1, ramp.Y1), ramp.Width, ramp.Thick);
+            if (builder.Empty)
                 continue;
             var go = new GameObject(kv.Key.ToString());
             go.transform.SetParent(pier.transform, false);
             go.layer = pier.layer;
-            go.AddComponent<MeshFilter>().sharedMesh = mesh.ToMesh($"Pier_{def.Name}_{kv.Key}");
+            go.AddComponent<MeshFilter>().sharedMesh = builder.ToMesh($"Pier_{def.Name}_{kv.Key}");
             var renderer = go.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = MakeMaterial(look?.sharedMaterial, kv.Value, $"Pier_{kv.Key}");
             if (look != null)
@@ -580,7 +580,7 @@ internal static class PierBuilder
         {
             // A sample is "deeper" when its edge is more than 0.4 m beyond the median. Up to two
             // missed samples in a row are bridged inside a bay. They are trimmed off the bay's end
-            // at 525.
+            // when the bay is closed.
             var deeper = t < samples.Count && !float.IsNaN(samples[t].Edge) && samples[t].Edge > median + 0.4f;
             var hole = t < samples.Count && float.IsNaN(samples[t].Edge) && bayStart >= 0 && holes < 2;
             if (deeper)

@@ -60,7 +60,7 @@ internal static class PierRailing
         public readonly HashSet<IntPtr> CutRenderers = [];
         public Transform Exclude;    // never touched, never matched
         public Transform Within;     // only this part of the map is looked at
-        public int Visual, Collider;
+        public int VisualTris, ColliderTris;
         public bool Forced;          // rendering already forced to detail
     }
 
@@ -83,10 +83,10 @@ internal static class PierRailing
         var pts = new List<Vector3>();
         // These are the eight corners of the opening's slanted box: both ends along it, both edges
         // out from it, and both heights. They are encapsulated into an axis-aligned box.
-        foreach (var e in new[] { o.A0 - aMargin, o.A1 + aMargin })
-            foreach (var h in new[] { ULo, o.UHi })
-                foreach (var k in new[] { o.TopY - 0.1f, o.YHi })
-                    pts.Add(o.Origin + o.Right * e + o.Out * h + new Vector3(0, k - o.Origin.y, 0));
+        foreach (var a in new[] { o.A0 - aMargin, o.A1 + aMargin })
+            foreach (var u in new[] { ULo, o.UHi })
+                foreach (var y in new[] { o.TopY - 0.1f, o.YHi })
+                    pts.Add(o.Origin + o.Right * a + o.Out * u + new Vector3(0, y - o.Origin.y, 0));
         var b = new Bounds(pts[0], Vector3.zero);
         foreach (var p in pts) b.Encapsulate(p);
         return b;
@@ -148,8 +148,8 @@ internal static class PierRailing
                            $"as placed {V(wb.min)}–{V(wb.max)}, drawn at {V(mr.bounds.min)}–{V(mr.bounds.max)}, scale {V(t.lossyScale)}; " +
                            $"{n} vertices within 1 m of the opening's width: " +
                            $"out {omn:0.##}..{omx:0.##}, height {ymn:0.##}..{ymx:0.##}";
-            int tn = 0;
-            float tomn = 99, tomx = -99, tymn = 99, tymx = -99, maxsp = 0;
+            int nearTris = 0;
+            float tomn = 99, tomx = -99, tymn = 99, tymx = -99, largeTris = 0;
             foreach (var tri in md.Tris)
                 for (int i = 0; i + 2 < tri.Length; i += 3)
                 {
@@ -161,7 +161,7 @@ internal static class PierRailing
                         if (uu >= o.A0 && uu <= o.A1 && oo >= -3 && oo <= o.UHi + 2 && ww.y >= o.TopY - 1 && ww.y <= o.YHi + 1) inside = true;
                     }
                     if (!inside) continue;
-                    tn++;
+                    nearTris++;
                     float mno = 99, mxo = -99, miy = 99, mxy = -99;
                     for (int k = 0; k < 3; k++)
                     {
@@ -173,9 +173,9 @@ internal static class PierRailing
                     tomn = Math.Min(tomn, mno); tomx = Math.Max(tomx, mxo);
                     tymn = Math.Min(tymn, miy); tymx = Math.Max(tymx, mxy);
                     // Counts triangles spanning more than 3 m in height or out distance.
-                    if (mxy - miy > 3 || mxo - mno > 3) maxsp++;
+                    if (mxy - miy > 3 || mxo - mno > 3) largeTris++;
                 }
-            return $"{mesh.vertexCount} vertices, {tn} triangles near the opening, out {tomn:0.##}..{tomx:0.##}, height {tymn:0.##}..{tymx:0.##}, {maxsp} of them large{where}";
+            return $"{mesh.vertexCount} vertices, {nearTris} triangles near the opening, out {tomn:0.##}..{tomx:0.##}, height {tymn:0.##}..{tymx:0.##}, {largeTris} of them large{where}";
         }
         catch (Exception e) { return e.Message; }
     }
@@ -191,7 +191,7 @@ internal static class PierRailing
 
         // renderers first: the model is what the player sees
         var meshNotes = new List<string>();
-        var issue = new List<Renderer>();
+        var unreadable = new List<Renderer>();
         foreach (var f in Candidates(o))
         {
             var mesh = f?.sharedMesh;
@@ -215,7 +215,7 @@ internal static class PierRailing
                 // A mesh that cannot be read is not tried again for this opening. Its renderer is
                 // kept so the detail level can be forced below.
                 Checked.Add((o, mesh.Pointer));
-                issue.Add(mr);
+                unreadable.Add(mr);
                 meshNotes.Add($"{f.gameObject.name}: {e.Message}");
                 continue;
             }
@@ -235,7 +235,7 @@ internal static class PierRailing
         }
         // When a model could not be read, render groups that hold cut
         // pieces are held at their most detailed level that has been cut.
-        if (issue.Count > 0 && o.Within != null) ForceCutDetail(o, meshNotes);
+        if (unreadable.Count > 0 && o.Within != null) ForceCutDetail(o, meshNotes);
 
         // colliders only matter where their mesh has not been walked
         foreach (var col in Physics.OverlapBox(region.center, region.extents,
@@ -259,8 +259,8 @@ internal static class PierRailing
             meshNotes.Add($"collider {Path(mc.transform)}");
         }
 
-        o.Visual += visualTris;
-        o.Collider += colliderTris;
+        o.VisualTris += visualTris;
+        o.ColliderTris += colliderTris;
         if (log || visualTris + colliderTris > 0)
         {
             if (meshNotes.Count > 0)
@@ -327,7 +327,7 @@ internal static class PierRailing
         }
         // Adds a vertex partway between i and j to every vertex stream at once, so positions,
         // world points, normals and UVs stay at the same index.
-        int Lerp2(int i, int j, float k)
+        int AddBetween(int i, int j, float k)
         {
             pos.Add(Vector3.Lerp(pos[i], pos[j], k));
             world.Add(Vector3.Lerp(world[i], world[j], k));
@@ -348,14 +348,14 @@ internal static class PierRailing
                 if (inA) res.Add(A);
                 // The crossing point's fraction along A to B. For example, da = -0.2 and db = 0.6
                 // give 0.2 / 0.8 = 0.25.
-                if (inA != inB) res.Add(Lerp2(A, B, da / (da - db)));
+                if (inA != inB) res.Add(AddBetween(A, B, da / (da - db)));
             }
             return res;
         }
 
         foreach (var tri in md.Tris)
         {
-            var t2 = new List<int>(tri.Length);
+            var kept = new List<int>(tri.Length);
             for (int i = 0; i + 2 < tri.Length; i += 3)
             {
                 int a = tri[i], b = tri[i + 1], c = tri[i + 2];
@@ -363,13 +363,13 @@ internal static class PierRailing
                 // outside the railing band, so floor and deck pieces next to the railing survive.
                 if (Math.Max(world[a].y, Math.Max(world[b].y, world[c].y)) <= topEdge ||
                     !InRailing(a) || !InRailing(b) || !InRailing(c))
-                { t2.Add(a); t2.Add(b); t2.Add(c); continue; }
+                { kept.Add(a); kept.Add(b); kept.Add(c); continue; }
 
                 // A triangle lying entirely at or before A0, or at or after A1, along the railing
                 // is kept whole.
                 if (Math.Max(UA(a), Math.Max(UA(b), UA(c))) <= o.A0 ||
                     Math.Min(UA(a), Math.Min(UA(b), UA(c))) >= o.A1)
-                { t2.Add(a); t2.Add(b); t2.Add(c); continue; }
+                { kept.Add(a); kept.Add(b); kept.Add(c); continue; }
 
                 cut++;
                 var poly = new List<int> { a, b, c };
@@ -379,9 +379,9 @@ internal static class PierRailing
                 // fanned back into triangles from its first corner.
                 foreach (var keepA in new[] { Clip(poly, o.A0, true), Clip(poly, o.A1, false) })
                     for (int k = 1; k + 1 < keepA.Count; k++)
-                    { t2.Add(keepA[0]); t2.Add(keepA[k]); t2.Add(keepA[k + 1]); }
+                    { kept.Add(keepA[0]); kept.Add(keepA[k]); kept.Add(keepA[k + 1]); }
             }
-            tris.Add(t2.ToArray());
+            tris.Add(kept.ToArray());
         }
         // Null means nothing was cut. The caller then records the filter or collider in Checked
         // rather than swapping its mesh.
@@ -389,15 +389,15 @@ internal static class PierRailing
         var n = new Mesh { name = mesh.name + "_pier" };
         // Past this count the vertices no longer fit a 16-bit index, so 32-bit indices are used.
         if (pos.Count > 65000) n.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-        n.vertices = V3(pos);
-        if (nrm != null) n.normals = V3(nrm);
+        n.vertices = ToIl2(pos);
+        if (nrm != null) n.normals = ToIl2(nrm);
         // The same UVs fill the extra channels. A failure there is ignored, so the mesh keeps at
         // least its first channel.
-        if (uv != null) { var u = V2(uv); n.uv = u; try { n.uv2 = u; n.uv3 = u; n.uv4 = u; } catch { } }
+        if (uv != null) { var u = ToIl2(uv); n.uv = u; try { n.uv2 = u; n.uv3 = u; n.uv4 = u; } catch { } }
         // Submeshes stay in the source order, so the renderer's material list still lines up with
         // them.
         n.subMeshCount = tris.Count;
-        for (int i = 0; i < tris.Count; i++) n.SetTriangles(I(tris[i]), i);
+        for (int i = 0; i < tris.Count; i++) n.SetTriangles(ToIl2(tris[i]), i);
         n.RecalculateBounds();
         try { n.RecalculateTangents(); } catch { }
         return n;
@@ -653,10 +653,10 @@ internal static class PierRailing
             go.layer = parent.gameObject.layer;
             var mesh = new Mesh { name = "Pier_GameRailing" };
             if (kv.Value.P.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            mesh.vertices = V3(kv.Value.P);
-            mesh.normals = V3(kv.Value.N);
-            var u = V2(kv.Value.U); mesh.uv = u; try { mesh.uv2 = u; mesh.uv3 = u; mesh.uv4 = u; } catch { }
-            mesh.triangles = I(kv.Value.T);
+            mesh.vertices = ToIl2(kv.Value.P);
+            mesh.normals = ToIl2(kv.Value.N);
+            var u = ToIl2(kv.Value.U); mesh.uv = u; try { mesh.uv2 = u; mesh.uv3 = u; mesh.uv4 = u; } catch { }
+            mesh.triangles = ToIl2(kv.Value.T);
             mesh.RecalculateBounds();
             try { mesh.RecalculateTangents(); } catch { }
             // Listed so that cutting passes never treat the laid copies as railing to open.
@@ -671,11 +671,11 @@ internal static class PierRailing
 
     // ------------------------------------------------------------------
 
-    static Il2CppStructArray<Vector3> V3(List<Vector3> a)
-    { var r = new Il2CppStructArray<Vector3>((long)a.Count); for (int i = 0; i < a.Count; i++) r[i] = a[i]; return r; }
-    static Il2CppStructArray<Vector2> V2(List<Vector2> a)
-    { var r = new Il2CppStructArray<Vector2>((long)a.Count); for (int i = 0; i < a.Count; i++) r[i] = a[i]; return r; }
-    static Il2CppStructArray<int> I(int[] a)
-    { var r = new Il2CppStructArray<int>((long)a.Length); for (int i = 0; i < a.Length; i++) r[i] = a[i]; return r; }
-    static Il2CppStructArray<int> I(List<int> a) { var r = new Il2CppStructArray<int>((long)a.Count); for (int i = 0; i < a.Count; i++) r[i] = a[i]; return r; }
+    static Il2CppStructArray<Vector3> ToIl2(List<Vector3> a)
+    { var r = new Il2CppStructArray<Vector3>(a.Count); for (int i = 0; i < a.Count; i++) r[i] = a[i]; return r; }
+    static Il2CppStructArray<Vector2> ToIl2(List<Vector2> a)
+    { var r = new Il2CppStructArray<Vector2>(a.Count); for (int i = 0; i < a.Count; i++) r[i] = a[i]; return r; }
+    static Il2CppStructArray<int> ToIl2(int[] a)
+    { var r = new Il2CppStructArray<int>(a.Length); for (int i = 0; i < a.Length; i++) r[i] = a[i]; return r; }
+    static Il2CppStructArray<int> ToIl2(List<int> a) { var r = new Il2CppStructArray<int>(a.Count); for (int i = 0; i < a.Count; i++) r[i] = a[i]; return r; }
 }
