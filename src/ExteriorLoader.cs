@@ -17,8 +17,8 @@ internal static class ExteriorLoader
 {
     public static bool Apply(BuildingPreset clone, BuildingPreset basePreset, BuildingDef def, string buildingDir)
     {
-        string folder = Path.Combine(buildingDir, "exterior");
-        string file = Path.Combine(folder, "exterior.json");
+        string folder = Path.Combine(buildingDir, ModPaths.ExteriorDir);
+        string file = Path.Combine(folder, ModPaths.ExteriorInfoFile);
         if (!File.Exists(file))
             return false;
         try
@@ -38,7 +38,7 @@ internal static class ExteriorLoader
             Step("model built");
             // The "Base" part's mesh becomes the capture mesh below. With no such part, the
             // clone's existing capture mesh is kept.
-            Mesh wall = model.transform.Find("Base")?.GetComponent<MeshFilter>()?.sharedMesh;
+            Mesh baseMesh = model.transform.Find("Base")?.GetComponent<MeshFilter>()?.sharedMesh;
 
             clone.prefab = model;
             // Only the colour texture is loaded as sRGB. The glow maps stay as they load, and the
@@ -53,8 +53,8 @@ internal static class ExteriorLoader
             clone.windowMap = Texture(folder, info.WindowMap, true);
             Step($"textures loaded ({clone.tex?.width}x{clone.tex?.height}, colour {clone.tex?.graphicsFormat}, glow {clone.emissionMapUnlit?.graphicsFormat}, {clone.emissionMapUnlit?.mipmapCount} mips)");
             clone.addonMap = null;
-            if (wall != null)
-                clone.captureMesh = wall;
+            if (baseMesh != null)
+                clone.captureMesh = baseMesh;
             // Cables and those little things are fixed points on the building's stock shape: they aren't
             // brought along.
             clone.cableLinkPoints = new Il2CppSystem.Collections.Generic.List<BuildingPreset.CableLinkPoint>();
@@ -89,16 +89,16 @@ internal static class ExteriorLoader
                     // without the game's own way of finding them.
                     Texture2D map = clone.windowMap;
                     Il2CppStructArray<Color32> pixels = map.GetPixels32();
-                    bool[] dark = new bool[map.width * map.height];
-                    for (int i = 0; i < dark.Length; i++)
+                    bool[] lit = new bool[map.width * map.height];
+                    for (int i = 0; i < lit.Length; i++)
                     {
                         Color32 c = pixels[i];
                         // A pixel counts when any channel is above 127. This is the same threshold
                         // Downscale uses for lit mask pixels.
-                        dark[i] = c.r > 127 || c.g > 127 || c.b > 127;
+                        lit[i] = c.r > 127 || c.g > 127 || c.b > 127;
                     }
                     System.Collections.Generic.List<WindowFinder.Window> found =
-                        WindowFinder.Find(dark, map.width, map.height, shapeForWindows.V, shapeForWindows.Uv, shapeForWindows.N, shapeForWindows.Tris);
+                        WindowFinder.Find(lit, map.width, map.height, shapeForWindows.V, shapeForWindows.Uv, shapeForWindows.N, shapeForWindows.Tris);
                     WindowFinder.Apply(clone, found);
                     Step($"windows worked out from the window map ({found.Count})");
                 }

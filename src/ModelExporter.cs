@@ -25,7 +25,7 @@ internal static class ModelExporter
         var loader = AssetLoader.Instance;
         if (loader?.allBuildingData == null)
             return;
-        var modelsDir = Path.Combine(exportDir, "models");
+        var modelsDir = Path.Combine(exportDir, ModPaths.ModelsDir);
         Directory.CreateDirectory(modelsDir);
         // The texture size limit is clamped to 64–4096, with 1024 when the setting is absent.
         var maxTex = Math.Clamp(Plugin.ModelTextureMaxSize?.Value ?? 1024, 64, 4096);
@@ -56,7 +56,7 @@ internal static class ModelExporter
                 // The marker only suppresses a retry if it matches this game version and format 3,
                 // and the preset has no boundary. Boundary presets are always tried again. The
                 // text must stay identical to what is written in the catch below.
-                if (content == $"{Application.version}|{3}" && !preset.boundary)
+                if (content == $"{Application.version}|{ModelInfo.CurrentExportFormat}" && !preset.boundary)
                 {
                     skipped++;
                     continue;
@@ -77,7 +77,7 @@ internal static class ModelExporter
                     Directory.CreateDirectory(outDir);
                     // This is best effort. If the marker can't be written, the export is simply
                     // tried again next run.
-                    File.WriteAllText(failMarker, $"{Application.version}|{3}");
+                    File.WriteAllText(failMarker, $"{Application.version}|{ModelInfo.CurrentExportFormat}");
                 }
                 catch
                 {
@@ -89,7 +89,7 @@ internal static class ModelExporter
 
     private static bool AlreadyExported(string outDir, bool needOneLod = false)
     {
-        var jsonPath = Path.Combine(outDir, "model.json");
+        var jsonPath = Path.Combine(outDir, ModPaths.ModelInfoFile);
         if (!File.Exists(jsonPath))
             return false;
         try
@@ -98,7 +98,7 @@ internal static class ModelExporter
             // An export is reused only if its model.json parses, matches the running game version
             // and format 3, and lists at least one part. Any read or parse error means it is
             // exported again.
-            return info != null && info.GameVersion == Application.version && info.ExportFormat == 3
+            return info != null && info.GameVersion == Application.version && info.ExportFormat == ModelInfo.CurrentExportFormat
                 && info.Parts.Count > 0 && (!needOneLod || info.OneLod);
         }
         catch
@@ -114,12 +114,12 @@ internal static class ModelExporter
         {
             Preset = name,
             GameVersion = Application.version,
-            ExportFormat = 3,
+            ExportFormat = ModelInfo.CurrentExportFormat,
             FloorCount = bp.floorCount,
             MeshHeight = bp.meshHeight,
             BuildingHeight = bp.buildingHeight,
         };
-        var world = bp.prefab.transform;   // the prefab root's space
+        var root = bp.prefab.transform;    // the prefab root's space
         var obj = new StringBuilder();
         var mtl = new StringBuilder();
         obj.AppendLine($"# {name} from Shadows of Doubt {Application.version}, exported by CustomBuildings");
@@ -155,8 +155,8 @@ internal static class ModelExporter
                 continue;
             // parts named "Base" are the building's base slab
             var isBase = go.name.IndexOf("Base", StringComparison.OrdinalIgnoreCase) >= 0;
-            var local = mf.transform.localToWorldMatrix;     // renderer's space -…
-            var inv = world.worldToLocalMatrix;              // … back to the prefab root, then mirrored on X
+            var toWorld = mf.transform.localToWorldMatrix;   // renderer's space -…
+            var toRoot = root.worldToLocalMatrix;            // … back to the prefab root, then mirrored on X
             var objName = Safe(go.name) + "_" + objCount++;
             obj.AppendLine("o " + objName);
             foreach (var v in data.Pos)
@@ -164,7 +164,7 @@ internal static class ModelExporter
                 // The point goes from mesh space to world space, then back into the prefab root's
                 // space. X is negated when written and in the bounds, so min/max describe the
                 // mirrored model that is actually in the file.
-                var tw = inv.MultiplyPoint3x4(local.MultiplyPoint3x4(v));
+                var tw = toRoot.MultiplyPoint3x4(toWorld.MultiplyPoint3x4(v));
                 obj.Append("v ").Append(F(-tw.x)).Append(' ').Append(F(tw.y)).Append(' ').Append(F(tw.z)).Append('\n');
                 min = System.Numerics.Vector3.Min(min, new System.Numerics.Vector3(-tw.x, tw.y, tw.z));
                 max = System.Numerics.Vector3.Max(max, new System.Numerics.Vector3(-tw.x, tw.y, tw.z));
@@ -179,7 +179,7 @@ internal static class ModelExporter
             if (hasN)
                 foreach (var n in data.Nrm!)
                 {
-                    var tn = inv.MultiplyVector(local.MultiplyVector(n));
+                    var tn = toRoot.MultiplyVector(toWorld.MultiplyVector(n));
                     var len = MathF.Sqrt(tn.x * tn.x + tn.y * tn.y + tn.z * tn.z);
                     // A zero-length normal is divided by 1 instead, so it is written as zeros
                     // rather than NaN.
@@ -195,7 +195,7 @@ internal static class ModelExporter
                 // example, 3 submeshes with 2 materials give materials 0, 1, 1.
                 var mat = mats != null && mats.Length > 0 ? mats[Math.Min(si, mats.Length - 1)] : null;
                 // the base slab uses the preset's own texture and lit emission map; other parts use their material's main texture
-                var tex = isBase && bp.tex != null ? bp.tex : ModelExporter.MainTexture(mat);
+                var tex = isBase && bp.tex != null ? bp.tex : MainTexture(mat);
                 var mapKd = SaveTexture(tex, outDir, $"tex{imageCache.Count}", maxTex, imageCache, info);
                 var mapKe = isBase ? SaveTexture(bp.emissionMapLit, outDir, $"lit{imageCache.Count}", maxTex, imageCache, info) : null;
                 // The material key is the pair of file names, so two meshes with the same diffuse
@@ -216,17 +216,16 @@ internal static class ModelExporter
                 }
                 obj.AppendLine($"usemtl {matName}");
                 var ti = data.Tris[si];
-                for (var i2 = 0; i2 + 2 < ti.Length; i2 += 3)
+                for (var i = 0; i + 2 < ti.Length; i += 3)
                 {
                     // Mirroring the coordinates flips the handedness, so each face is written in the opposite winding order
                     // to keep it front-facing.
                     obj.Append('f');
                     // The order 0,2,1 reverses each triangle's winding. Without it, the X mirror
                     // would turn every face inside out in the editor's preview.
-                    foreach (var k in new[] { ti[i2], ti[i2 + 2], ti[i2 + 1] })
+                    foreach (var k in new[] { ti[i], ti[i + 2], ti[i + 1] })
                     {
-                        var idx = vBase + k;
-                        obj.Append(' ').Append(idx);
+                        obj.Append(' ').Append(vBase + k);
                         // The OBJ face syntax is v, v/vt, v//vn or v/vt/vn. The empty slot keeps
                         // "v//vn" when only normals exist. UV and normal indices count from their
                         // own bases, since an earlier part may have written none.
@@ -294,9 +293,9 @@ internal static class ModelExporter
 
         // The files are written only after everything succeeded. model.json goes last, so an
         // export interrupted earlier leaves no model.json and is redone.
-        File.WriteAllText(Path.Combine(outDir, "model.obj"), obj.ToString());
-        File.WriteAllText(Path.Combine(outDir, "model.mtl"), mtl.ToString());
-        File.WriteAllText(Path.Combine(outDir, "model.json"), JsonSerializer.Serialize(info, Json.Options));
+        File.WriteAllText(Path.Combine(outDir, ModPaths.ModelObjFile), obj.ToString());
+        File.WriteAllText(Path.Combine(outDir, ModPaths.ModelMtlFile), mtl.ToString());
+        File.WriteAllText(Path.Combine(outDir, ModPaths.ModelInfoFile), JsonSerializer.Serialize(info, Json.Options));
         Plugin.Verbose($"Exported model {name}: {info.Parts.Count} part(s), {vBase - 1} vertices");
     }
 
@@ -356,9 +355,9 @@ internal static class ModelExporter
             readable = new Texture2D(tw, th, TextureFormat.RGBA32, false);
             readable.ReadPixels(new Rect(0, 0, tw, th), 0, 0);
             readable.Apply();
-            var rawPixels = ImageConversion.EncodeToPNG(readable);
+            var png = ImageConversion.EncodeToPNG(readable);
             var fileName = baseName + ".png";
-            File.WriteAllBytes(Path.Combine(outDir, fileName), ToManaged(rawPixels));
+            File.WriteAllBytes(Path.Combine(outDir, fileName), ToManaged(png));
             cache[tex.Pointer] = fileName;
             return fileName;
         }
@@ -463,12 +462,12 @@ internal static class ModelExporter
     /// </summary>
     internal static MeshData ReadMesh(Mesh mesh)
     {
-        var triangleOrQuad = true;
+        var allTriangles = true;
         for (var i = 0; i < mesh.subMeshCount; i++)
-            if (mesh.GetSubMesh(i).topology != MeshTopology.Triangles) triangleOrQuad = false;
+            if (mesh.GetSubMesh(i).topology != MeshTopology.Triangles) allTriangles = false;
         // The direct read is used only when the mesh is CPU-readable and every submesh is
         // triangles. One quad or line submesh sends the whole mesh through the GPU path.
-        if (mesh.isReadable && triangleOrQuad)
+        if (mesh.isReadable && allTriangles)
         {
             var data = new MeshData { Pos = Copy(mesh.vertices)! };
             var normals = mesh.normals;
