@@ -70,7 +70,7 @@ internal static class ContentLoader
         Defs.Clear();
         DefDirs.Clear();
         Floors.Clear();
-        string root = Path.Combine(Plugin.ModDir, "Buildings");
+        string root = Path.Combine(Plugin.ModDir, ModPaths.BuildingsDir);
         foreach (string note in EdgeStore.Migrate(Plugin.ModDir)) Plugin.L.LogInfo($"[edge] {note}");
 
         // Folders are visited in ordinal order, so when two folders give the same building Id or
@@ -79,7 +79,7 @@ internal static class ContentLoader
         {
             // Building definitions are optional – a folder of floors alone only adds floors.
             // Anything else in a folder is ignored.
-            string def = Path.Combine(dir, "building.json");
+            string def = Path.Combine(dir, ModPaths.BuildingFile);
             if (File.Exists(def))
             {
                 try
@@ -101,7 +101,7 @@ internal static class ContentLoader
                 catch (Exception e) { Plugin.L.LogError($"{def}: {e.Message}"); }
             }
 
-            string floorDir = Path.Combine(dir, "floors");
+            string floorDir = Path.Combine(dir, ModPaths.FloorsDir);
             if (Directory.Exists(floorDir))
                 foreach (string file in Directory.GetFiles(floorDir, "*.json").OrderBy(f => f, StringComparer.Ordinal))
                 {
@@ -117,8 +117,7 @@ internal static class ContentLoader
                     }
                     try
                     {
-                        byte[] bytes = File.ReadAllBytes(file);
-                        string content = Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
+                        string content = Encoding.UTF8.GetString(File.ReadAllBytes(file)).TrimStart('\uFEFF');
                         string json = FixFloorName(content, name, file);
                         Floors[name] = new FloorFile { Name = name, Json = json, Source = file };
                     }

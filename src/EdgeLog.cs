@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppInterop.Runtime.Injection;
 using HarmonyLib;
 using UnityEngine;
@@ -82,7 +85,7 @@ namespace CustomBuildings
 
         private static void Report(List<NewBuilding> pieces)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // All lines collect in one builder and go out in a single LogInfo call, so the report
             // stays together in the log.
             void Line(string m) => sb.Append("[edge] ").AppendLine(m);
@@ -111,8 +114,8 @@ namespace CustomBuildings
             {
                 SeaCollider sc = o?.TryCast<SeaCollider>();
                 if (sc == null) continue;
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider> cols = sc.GetComponents<Collider>();
-                string list = string.Join(", ", System.Linq.Enumerable.Select(cols,
+                Il2CppArrayBase<Collider> cols = sc.GetComponents<Collider>();
+                string list = string.Join(", ", cols.Select(
                     x => $"{x.GetIl2CppType().Name} {V(x.bounds.min)}–{V(x.bounds.max)} trigger {x.isTrigger}"));
                 Line($"SeaCollider '{sc.gameObject.name}' at {V(sc.transform.position)} layer {sc.gameObject.layer}: {list}");
             }
@@ -128,18 +131,17 @@ namespace CustomBuildings
                 }
             }
             // The city tiles themselves (their coordinate range, and one sample tile).
-            List<CityTile> tiles = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Select(UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<CityTile>()),
-                    o => o?.TryCast<CityTile>()), t => t != null));
+            List<CityTile> tiles = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<CityTile>())
+                .Select(o => o?.TryCast<CityTile>()).Where(t => t != null).ToList();
             if (tiles.Count > 0)
             {
-                int minX = System.Linq.Enumerable.Min(tiles, t => t.cityCoord.x), maxX = System.Linq.Enumerable.Max(tiles, t => t.cityCoord.x);
-                int minY = System.Linq.Enumerable.Min(tiles, t => t.cityCoord.y), maxY = System.Linq.Enumerable.Max(tiles, t => t.cityCoord.y);
+                int minX = tiles.Min(t => t.cityCoord.x), maxX = tiles.Max(t => t.cityCoord.x);
+                int minY = tiles.Min(t => t.cityCoord.y), maxY = tiles.Max(t => t.cityCoord.y);
                 Line($"{tiles.Count} city tiles, x {minX}..{maxX}, y {minY}..{maxY}");
                 // The sample is the tile two steps in from the minimum corner. With x from 0 and y
                 // from 0, that is tile (2, 2). If no such tile exists, the first tile found is
                 // used.
-                CityTile sample = System.Linq.Enumerable.FirstOrDefault(tiles, t => t.cityCoord.x == minX + 2 && t.cityCoord.y == minY + 2) ?? tiles[0];
+                CityTile sample = tiles.FirstOrDefault(t => t.cityCoord.x == minX + 2 && t.cityCoord.y == minY + 2) ?? tiles[0];
                 Line($"tile {sample.cityCoord} at {V(sample.transform.position)}");
             }
             // One normal building, for comparison.
@@ -158,32 +160,32 @@ namespace CustomBuildings
             var counts = new Dictionary<string, int>();
             // Pieces are sorted by tile row and then column. Pieces without a tile sort as if at
             // coordinate (0, 0).
-            foreach (NewBuilding b in System.Linq.Enumerable.ThenBy(
-                System.Linq.Enumerable.OrderBy(pieces, p => p.cityTile != null ? p.cityTile.cityCoord.y : 0),
-                p => p.cityTile != null ? p.cityTile.cityCoord.x : 0))
+            foreach (NewBuilding b in pieces
+                .OrderBy(p => p.cityTile != null ? p.cityTile.cityCoord.y : 0)
+                .ThenBy(p => p.cityTile != null ? p.cityTile.cityCoord.x : 0))
             {
                 string name = b.preset?.presetName ?? "?";
                 counts[name] = counts.TryGetValue(name, out int c) ? c + 1 : 1;
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Renderer> rs = b.GetComponentsInChildren<Renderer>(true);
+                Il2CppArrayBase<Renderer> rs = b.GetComponentsInChildren<Renderer>(true);
                 string ext = "no renderers";
                 if (rs.Length > 0)
                 {
                     // The box starts from the first renderer's bounds rather than a default
                     // Bounds, which would drag the world origin into the extent. Encapsulating
                     // that first box again changes nothing.
-                    Bounds ext2 = rs[0].bounds;
-                    foreach (Renderer r in rs) ext2.Encapsulate(r.bounds);
-                    ext = "bounds " + V(ext2.min) + " – " + V(ext2.max);
+                    Bounds bounds = rs[0].bounds;
+                    foreach (Renderer r in rs) bounds.Encapsulate(r.bounds);
+                    ext = "bounds " + V(bounds.min) + " – " + V(bounds.max);
                 }
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider> cols = b.GetComponentsInChildren<Collider>(true);
+                Il2CppArrayBase<Collider> cols = b.GetComponentsInChildren<Collider>(true);
                 // The collider list shows distinct type names only; the number in front is the
                 // full count.
-                string colList = cols.Length == 0 ? "no colliders" : $"{cols.Length} colliders ({string.Join(",", System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(cols, col => col.GetIl2CppType().Name)))})";
+                string colList = cols.Length == 0 ? "no colliders" : $"{cols.Length} colliders ({string.Join(",", cols.Select(col => col.GetIl2CppType().Name).Distinct())})";
                 Line($"  {name} tile {b.cityTile?.cityCoord} global {b.globalTileCoords} facing {b.facing} rotations {b.rotations} " +
                      $"corner {b.preset?.boundaryCorner} pos {V(b.transform.position)} rotY {b.transform.eulerAngles.y:0} {ext}; {colList}; " +
                      $"model {b.buildingModelBase?.name}");
             }
-            Line("counts: " + string.Join(", ", System.Linq.Enumerable.Select(counts, kv => $"{kv.Key} ×{kv.Value}")));
+            Line("counts: " + string.Join(", ", counts.Select(kv => $"{kv.Key} ×{kv.Value}")));
 
             // Only the first CityBoundaryAndTiles found is reported.
             CityBoundaryAndTiles cbt = UnityEngine.Object.FindObjectOfType(Il2CppType.Of<CityBoundaryAndTiles>())?.TryCast<CityBoundaryAndTiles>();
@@ -200,7 +202,7 @@ namespace CustomBuildings
         {
             Camera cam = Camera.main;
             if (cam == null) { Plugin.L.LogInfo("[edge] probe: no camera"); return; }
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             Vector3 from = cam.transform.position;
             // The forward vector is flattened so the steps run along the ground whatever the
             // camera's pitch.
@@ -217,12 +219,12 @@ namespace CustomBuildings
             // it. Triggers are included, so water volumes show up.
             foreach (float dist in new[] { 0f, 3f, 6f, 10f, 15f, 20f, 30f, 45f, 60f })
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> hits =
+                Il2CppStructArray<RaycastHit> hits =
                     Physics.RaycastAll(from + fwd * dist + Vector3.up * 30f, Vector3.down, 300f,
                         Physics.AllLayers, QueryTriggerInteraction.Collide);
                 // Only the four hits closest to the ray's start are listed, which are the highest
                 // surfaces.
-                IEnumerable<string> desc = System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderBy(hits, h => h.distance), 4),
+                IEnumerable<string> desc = hits.OrderBy(h => h.distance).Take(4).Select(
                     h => $"{h.point.y:0.##} '{h.collider.gameObject.name}'{(h.collider.isTrigger ? " (trigger)" : "")} layer {h.collider.gameObject.layer}");
                 sb.AppendLine($"[edge]   {dist,2:0} m ahead: {(hits.Length == 0 ? "nothing below" : string.Join(" | ", desc))}");
             }

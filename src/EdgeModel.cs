@@ -85,7 +85,7 @@ internal static class EdgeModel
         // inactive children.
         var gameRenderer = spot.GetComponentsInChildren<MeshRenderer>(true)
             .FirstOrDefault(r => r != null && r.sharedMaterial != null);
-        var material = gameRenderer?.sharedMaterial;
+        var templateMaterial = gameRenderer?.sharedMaterial;
         var layer = gameRenderer != null ? gameRenderer.gameObject.layer : spot.gameObject.layer;
 
         // Take the game's own wall off the piece. LOD groups go first or the LOD system
@@ -124,16 +124,16 @@ internal static class EdgeModel
                 var mr = node.AddComponent<MeshRenderer>();
                 // A material is made once per material name for each piece and shared by all parts
                 // that use that name.
-                if (!renderMats.TryGetValue(part.Material, out var material2))
-                    renderMats[part.Material] = material2 = MakeMaterial(material, mats, part.Material, modelDir, def.Id);
-                if (material2 != null) mr.sharedMaterial = material2;
+                if (!renderMats.TryGetValue(part.Material, out var partMaterial))
+                    renderMats[part.Material] = partMaterial = MakeMaterial(templateMaterial, mats, part.Material, modelDir, def.Id);
+                if (partMaterial != null) mr.sharedMaterial = partMaterial;
                 if (gameRenderer != null) ExteriorLoader.CopyRendererSettings(gameRenderer, mr);
             }
             // When the model has collision-only parts, the visible parts get no colliders.
             // Otherwise every visible part gets a collider of its own mesh, so the piece is still
             // walkable.
-            var walkable = parts.Any(q => q.CollisionOnly);
-            if (part.CollisionOnly || !walkable)
+            var hasCollisionParts = parts.Any(q => q.CollisionOnly);
+            if (part.CollisionOnly || !hasCollisionParts)
             {
                 // Building a MeshCollider can throw on a mesh it can't use. That failure is only
                 // logged in verbose mode, and the visible mesh is kept.
@@ -169,7 +169,7 @@ internal static class EdgeModel
 
     private static List<Part> ReadObj(string path, EdgeModelInfo info)
     {
-        var an = CultureInfo.InvariantCulture;
+        var inv = CultureInfo.InvariantCulture;
         var pos = new List<Vector3>();
         var uvs = new List<Vector2>();
         var nrm = new List<Vector3>();
@@ -211,9 +211,9 @@ internal static class EdgeModel
                 case "g":
                 case "o": obj = t.Length > 1 ? t[1] : ""; break;
                 case "usemtl": mat = t.Length > 1 ? line.Substring(6).Trim() : ""; break;
-                case "v": pos.Add(Fix(float.Parse(t[1], an), float.Parse(t[2], an), float.Parse(t[3], an), true)); break;
-                case "vt": uvs.Add(new Vector2(float.Parse(t[1], an), t.Length > 2 ? float.Parse(t[2], an) : 0f)); break;
-                case "vn": nrm.Add(Fix(float.Parse(t[1], an), float.Parse(t[2], an), float.Parse(t[3], an), false).normalized); break;
+                case "v": pos.Add(Fix(float.Parse(t[1], inv), float.Parse(t[2], inv), float.Parse(t[3], inv), true)); break;
+                case "vt": uvs.Add(new Vector2(float.Parse(t[1], inv), t.Length > 2 ? float.Parse(t[2], inv) : 0f)); break;
+                case "vn": nrm.Add(Fix(float.Parse(t[1], inv), float.Parse(t[2], inv), float.Parse(t[3], inv), false).normalized); break;
                 case "f":
                     // Polygons fan out into triangles.
                     var cur = Cur();
@@ -267,7 +267,7 @@ internal static class EdgeModel
     {
         var mtl = new Dictionary<string, (string, Color)>(StringComparer.Ordinal);
         if (!File.Exists(path)) return mtl;
-        var an = CultureInfo.InvariantCulture;
+        var inv = CultureInfo.InvariantCulture;
         string name = null;
         foreach (var raw in File.ReadLines(path))
         {
@@ -280,7 +280,7 @@ internal static class EdgeModel
             if (t[0] == "newmtl") { name = line.Substring(7).Trim(); mtl[name] = (null, Color.white); }
             else if (name != null && t[0] == "map_Kd") mtl[name] = (line.Substring(6).Trim(), mtl[name].Item2);
             else if (name != null && t[0] == "Kd" && t.Length >= 4)
-                mtl[name] = (mtl[name].Item1, new Color(float.Parse(t[1], an), float.Parse(t[2], an), float.Parse(t[3], an)));
+                mtl[name] = (mtl[name].Item1, new Color(float.Parse(t[1], inv), float.Parse(t[2], inv), float.Parse(t[3], inv)));
         }
         return mtl;
     }

@@ -120,17 +120,17 @@ internal static class EdgePlacement
             if (city == null) return; // nowhere to put the piece yet
             MakePlan(city);
             var c = newGroundmap.cityCoord;
-            var place = newpreset.presetName;
-            var mine = EdgePieces.Ours.ContainsKey(place);
+            var picked = newpreset.presetName;
+            var mine = EdgePieces.Ours.ContainsKey(picked);
             if (Plan.TryGetValue((c.x, c.y), out var chosen))
             {
                 // The generator already picked the planned piece.
-                if (place == chosen) return;
-                var want = ContentLoader.FindOurPreset(chosen);
+                if (picked == chosen) return;
+                var planned = ContentLoader.FindOurPreset(chosen);
                 // The planned preset can't be found, so the generator's pick stays.
-                if (want == null) return;
-                Plugin.L.LogInfo($"[edge] tile {c}: {chosen} instead of {place}");
-                newpreset = want;
+                if (planned == null) return;
+                Plugin.L.LogInfo($"[edge] tile {c}: {chosen} instead of {picked}");
+                newpreset = planned;
             }
             else
             {
@@ -140,7 +140,7 @@ internal static class EdgePlacement
                 // With no other edge piece to swap in, ours stays on an unplanned tile.
                 if (pool.Count == 0) return;
                 var pick = pool[_swapRng!.Next(pool.Count)];
-                Plugin.Verbose($"[edge] tile {c}: {pick.presetName} instead of {place} (not chosen for ours)");
+                Plugin.Verbose($"[edge] tile {c}: {pick.presetName} instead of {picked} (not chosen for ours)");
                 newpreset = pick;
             }
         }

@@ -7,11 +7,9 @@ using System.Text;
 using System.Text.Json;
 using BepInEx.Logging;
 using CustomBuildings.Shared;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using SObject = System.Object;
 
 namespace CustomBuildings;
 
@@ -47,7 +45,7 @@ internal static class EdgeStarterExport
         var meta = new Stamp
         {
             GameVersion = Application.version,
-            Plugin = "1.0.0",
+            Plugin = Plugin.Version,
             Pier = def.Pier == null ? "" : JsonSerializer.Serialize(def.Pier, Json.Options)
         };
         string stampPath = Path.Combine(outDir, "starter.json");
@@ -94,7 +92,7 @@ internal static class EdgeStarterExport
         {
             // Renderers are identified by their native pointer, because that is how the LOD set is
             // keyed. Hidden parts are left out, as the pier's are.
-            if (r != null && r.gameObject.activeInHierarchy && !lodOut.Contains(((Il2CppObjectBase)r).Pointer)) renderers.Add(r);
+            if (r != null && r.gameObject.activeInHierarchy && !lodOut.Contains(r.Pointer)) renderers.Add(r);
         }
         if (pier != null)
             renderers.AddRange(pier.GetComponentsInChildren<MeshRenderer>(true).Where(r => r != null && r.gameObject.activeInHierarchy));
@@ -107,7 +105,7 @@ internal static class EdgeStarterExport
         var obj = new StringBuilder();
         var mtl = new StringBuilder();
         obj.AppendLine($"# {def.Id} as it stands in Shadows of Doubt {Application.version} (the game's wall + the starter pier), "
-            + $"CustomBuildings {"1.0.0"}");
+            + $"CustomBuildings {Plugin.Version}");
         obj.AppendLine("# Frame: the wall piece's own model space, X mirrored (see README-wall-piece.txt). Don't move the whole thing.");
         obj.AppendLine("mtllib model.mtl");
 
@@ -170,8 +168,7 @@ internal static class EdgeStarterExport
                         // index k is shifted by vOff, the count of vertices written so far plus
                         // one; UVs and normals by tOff and nOff, their own counts, since an
                         // earlier object may have written none.
-                        int idx = vOff + k;
-                        obj.Append(' ').Append(idx);
+                        obj.Append(' ').Append(vOff + k);
                         // With normals but no UVs this writes "i//n", the OBJ form for an empty
                         // texture slot.
                         if (hasU | hasN) { obj.Append('/').Append(hasU ? (tOff + k).ToString(Inv) : ""); }
@@ -257,9 +254,9 @@ internal static class EdgeStarterExport
         if (mat == null) return "none";
         // Each material is written once per export; later uses return the cached name, and the
         // count suffix keeps names unique when materials share a name.
-        if (names.TryGetValue(((Il2CppObjectBase)mat).Pointer, out var name)) return name;
+        if (names.TryGetValue(mat.Pointer, out var name)) return name;
         name = $"{Clean(mat.name)}_{names.Count}";
-        names[((Il2CppObjectBase)mat).Pointer] = name;
+        names[mat.Pointer] = name;
         mtl.AppendLine($"newmtl {name}");
         var texture = ModelExporter.MainTexture(mat);
         // Textures are capped at 2048; the tex map lets materials that share a texture reuse one
