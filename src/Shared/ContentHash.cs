@@ -43,11 +43,11 @@ public static class ContentHash
         }
         // Trailing separators are trimmed first; otherwise GetDirectoryName would return the root
         // itself rather than its parent.
-        var level = Path.GetDirectoryName(Path.GetFullPath(buildingsRoot)
+        var modDir = Path.GetDirectoryName(Path.GetFullPath(buildingsRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             );
-        if (level != null)
-            files.AddRange(EdgeStore.HashFiles(EdgeStore.Root(level)));
+        if (modDir != null)
+            files.AddRange(EdgeStore.HashFiles(EdgeStore.Root(modDir)));
         return files;
     }
 

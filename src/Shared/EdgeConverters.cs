@@ -39,8 +39,8 @@ public class StairsSourceConverter : StringConverter
         {
             // Ordinal search for the two-space note marker; text before it is the value. For
             // example "Foo  (bar)" reads back as "Foo".
-            var note = text.IndexOf("  (", StringComparison.Ordinal);
-            text = (note >= 0 ? text[..note] : text).Trim();
+            var noteStart = text.IndexOf("  (", StringComparison.Ordinal);
+            text = (noteStart >= 0 ? text[..noteStart] : text).Trim();
             // An empty or all-blank value becomes null rather than an empty name.
             return text.Length != 0 ? text : null;
         }
