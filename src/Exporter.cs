@@ -30,17 +30,17 @@ internal static class Exporter
 
         try
         {
-            var dir = Path.Combine(Plugin.ModDir, "Export");
-            var floorsDir = Path.Combine(dir, "floors");
+            var dir = Path.Combine(Plugin.ModDir, ModPaths.ExportDir);
+            var floorsDir = Path.Combine(dir, ModPaths.ExportFloorsDir);
             Directory.CreateDirectory(floorsDir);
 
-            var cat = new Catalog { GameVersion = Application.version };
+            var catalog = new Catalog { GameVersion = Application.version };
 
             var floorsWritten = 0;
             foreach (var f in loader.allFloorData)
             {
                 if (f == null || string.IsNullOrEmpty(f.name)) continue;
-                cat.Floors.Add(f.name);
+                catalog.Floors.Add(f.name);
                 // Custom floors still go into the catalog's Floors list so references to them
                 // validate, but their JSON is not written back to disk.
                 if (ContentLoader.IsOurFloor(f.name)) continue;          // only vanilla floors are written
@@ -53,7 +53,7 @@ internal static class Exporter
             foreach (var b in loader.allBuildingData)
             {
                 if (b == null) continue;
-                cat.Buildings.Add(new CatalogBuilding
+                catalog.Buildings.Add(new CatalogBuilding
                 {
                     PresetName = string.IsNullOrEmpty(b.presetName) ? b.name : b.presetName,
                     FloorCount = b.floorCount,
@@ -70,25 +70,25 @@ internal static class Exporter
                 });
             }
 
-            cat.AddressPresets = Names<AddressPreset>(loader);
-            cat.DoorPairPresets = Names<DoorPairPreset>(loader);
-            cat.LayoutConfigurations = Names<LayoutConfiguration>(loader);
-            cat.RoomConfigurations = Names<RoomConfiguration>(loader);
-            cat.RoomTypePresets = Names<RoomTypePreset>(loader);
-            FillWallNames(cat, loader);
-            FillPlaces(cat);
-            FillLayoutRooms(cat, loader);
+            catalog.AddressPresets = Names<AddressPreset>(loader);
+            catalog.DoorPairPresets = Names<DoorPairPreset>(loader);
+            catalog.LayoutConfigurations = Names<LayoutConfiguration>(loader);
+            catalog.RoomConfigurations = Names<RoomConfiguration>(loader);
+            catalog.RoomTypePresets = Names<RoomTypePreset>(loader);
+            FillWallNames(catalog, loader);
+            FillPlaces(catalog);
+            FillLayoutRooms(catalog, loader);
 
             // keep the output in a stable order
-            cat.Buildings.Sort((a, b) => string.CompareOrdinal(a.PresetName, b.PresetName));
+            catalog.Buildings.Sort((a, b) => string.CompareOrdinal(a.PresetName, b.PresetName));
             // Ordinal comparison keeps the order independent of the current culture, so repeated
             // exports of the same data produce identical files.
-            cat.Floors.Sort(StringComparer.Ordinal);
+            catalog.Floors.Sort(StringComparer.Ordinal);
 
-            File.WriteAllText(Path.Combine(dir, "catalog.json"),
-                JsonSerializer.Serialize(cat, Json.Options));
+            File.WriteAllText(Path.Combine(dir, ModPaths.CatalogFile),
+                JsonSerializer.Serialize(catalog, Json.Options));
 
-            Plugin.L.LogInfo($"Exported {floorsWritten} vanilla floor(s) and {cat.Buildings.Count} building(s) to {dir}");
+            Plugin.L.LogInfo($"Exported {floorsWritten} vanilla floor(s) and {catalog.Buildings.Count} building(s) to {dir}");
             if (Plugin.ExportModels != null && Plugin.ExportModels.Value)
             {
                 // Has its own catch so a failed model export is logged apart and does not hide

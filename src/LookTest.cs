@@ -54,7 +54,7 @@ namespace CustomBuildings
         {
             // Only materials whose names start with "<Id>_Exterior" for one of our definitions are
             // changed.
-            var ids = ContentLoader.Definitions.Select(d => d.Id + "_Exterior").ToList();
+            var prefixes = ContentLoader.Definitions.Select(d => d.Id + "_Exterior").ToList();
             int n = 0;
             foreach (var r in UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<MeshRenderer>()))
             {
@@ -62,7 +62,7 @@ namespace CustomBuildings
                 var m = mr.sharedMaterial;
                 // Because these are shared materials, every object that uses them changes, not
                 // only this renderer.
-                if (m == null || !ids.Any(id => m.name.StartsWith(id, StringComparison.Ordinal))) continue;
+                if (m == null || !prefixes.Any(prefix => m.name.StartsWith(prefix, StringComparison.Ordinal))) continue;
                 if (!Originals.TryGetValue(m.Pointer, out var s))
                     Originals[m.Pointer] = s = new Saved
                     {   // remember the original values once
@@ -108,7 +108,7 @@ namespace CustomBuildings
                 // Details are logged only for the first two materials, so the log stays short.
                 // Example: "... glow map X 512x512 average ...".
                 if (n < 2) Plugin.L.LogInfo($"[look]   {m.name}: glow map {m.GetTexture("_EmissiveColorMap")?.name} {m.GetTexture("_EmissiveColorMap")?.width}x{m.GetTexture("_EmissiveColorMap")?.height} average {(m.GetTexture("_EmissiveColorMap") != null ? (object)ExteriorLoader.Average(m.GetTexture("_EmissiveColorMap")) : "-")}, " +
-                    $"glow colour {m.GetColor("_EmissiveColor")}, keywords [{string.Join(" ", (string[])(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<string>)m.shaderKeywords)}]");
+                    $"glow colour {m.GetColor("_EmissiveColor")}, keywords [{string.Join(" ", m.shaderKeywords)}]");
                 n++;
             }
             string what = mode switch { 1 => "normal", 2 => "no glow (emission off)", 3 => "black colour", 4 => "matt (no shine)",

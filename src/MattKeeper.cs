@@ -25,16 +25,16 @@ internal static class MattKeeper
     static nint _city;
     static void Scan()
     {
-        var modded = ContentLoader.Definitions.Select(d => d.Id + "_Exterior").ToList();
+        var prefixes = ContentLoader.Definitions.Select(d => d.Id + "_Exterior").ToList();
         // With no loaded definitions there is no name prefix to match, so the renderer search is
         // skipped.
-        if (modded.Count == 0) return;
+        if (prefixes.Count == 0) return;
         foreach (var o in UnityEngine.Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<MeshRenderer>()))
         {
             var r = o?.TryCast<MeshRenderer>();
             if (r == null) continue;
             foreach (var m in r.sharedMaterials)
-                if (m != null && modded.Any(id => m.name.StartsWith(id, System.StringComparison.Ordinal)))
+                if (m != null && prefixes.Any(prefix => m.name.StartsWith(prefix, System.StringComparison.Ordinal)))
                     Track(m);
         }
     }
@@ -49,8 +49,8 @@ internal static class MattKeeper
             // A new city (another native object) has new buildings to find; each city is scanned on
             // its first few passes only, while its buildings appear, since a scan walks every renderer.
             var city = CityData.Instance;
-            nint now = city != null ? city.Pointer : 0;
-            if (now != _city) { _city = now; _scans = 0; }
+            nint cityPtr = city != null ? city.Pointer : 0;
+            if (cityPtr != _city) { _city = cityPtr; _scans = 0; }
             if (_scans < 5) { _scans++; Scan(); }
             foreach (var m in Known)
                 if (m != null) Enforce(m);

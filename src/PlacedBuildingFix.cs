@@ -34,15 +34,15 @@ internal static class PlacedBuildingFix
             if (go == null) return;
             // The true argument includes inactive children, so parts switched off at the time are
             // made matt as well.
-            foreach (MeshRenderer m in go.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (MeshRenderer r in go.GetComponentsInChildren<MeshRenderer>(true))
             {
                 // sharedMaterials are the assets themselves, so the change reaches every renderer
                 // using the same material.
-                foreach (Material mat in m.sharedMaterials)
+                foreach (Material mat in r.sharedMaterials)
                 {
                     // Material is matched by a "_Exterior" fragment in its name; materials not
                     // named that way keep their look.
-                    if (mat != null && ((UnityEngine.Object)mat).name.Contains("_Exterior"))
+                    if (mat != null && mat.name.Contains("_Exterior"))
                     {
                         ExteriorLoader.MakeMatt(mat);
                         // Tracked so MattKeeper can make it matt again later.
@@ -57,8 +57,8 @@ internal static class PlacedBuildingFix
             // also covers a building with no preset.
             if (b?.preset == null || !ContentLoader.IsOurBuilding(b.preset.presetName)) return;
             Under(b.buildingModelBase);
-            if (b.buildingModelsActual != null) foreach (GameObject m in b.buildingModelsActual) Under(m);
-            if (b.buildingModelsLights != null) foreach (GameObject m in b.buildingModelsLights) Under(m);
+            if (b.buildingModelsActual != null) foreach (GameObject model in b.buildingModelsActual) Under(model);
+            if (b.buildingModelsLights != null) foreach (GameObject model in b.buildingModelsLights) Under(model);
         }
         catch (Exception e) { Plugin.Verbose("matt fix: " + e.Message); }
     }

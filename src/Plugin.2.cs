@@ -157,7 +157,7 @@ internal static class WindowCache
     /// </summary>
     private static UnityEngine.Vector2 V2(float[] a) => a == null || a.Length < 2 ? UnityEngine.Vector2.zero : new(a[0], a[1]);
     private static UnityEngine.Vector3 V3(float[] a) => a == null || a.Length < 3 ? UnityEngine.Vector3.zero : new(a[0], a[1], a[2]);
-    private static System.Collections.Generic.List<Block> Out(
+    private static System.Collections.Generic.List<Block> ToBlocks(
         Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVBlock> list)
     {
         var o = new System.Collections.Generic.List<Block>();
@@ -176,7 +176,7 @@ internal static class WindowCache
         }
         return o;
     }
-    private static Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVBlock> In(System.Collections.Generic.List<Block> list)
+    private static Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVBlock> FromBlocks(System.Collections.Generic.List<Block> list)
     {
         var o = new Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVBlock>();
         foreach (var b in list ?? new()) o.Add(new() { originPixel = V2(b.O), rectSize = V2(b.S), centrePixel = V2(b.C),
@@ -204,7 +204,7 @@ internal static class WindowCache
                 var f = it.Current;
                 // A null floor is kept as an empty Floor so the floor order in the file matches
                 // the game's list.
-                floors.Add(f == null ? new() : new Floor { Front = Out(f.front), Back = Out(f.back), Left = Out(f.left), Right = Out(f.right) });
+                floors.Add(f == null ? new() : new Floor { Front = ToBlocks(f.front), Back = ToBlocks(f.back), Left = ToBlocks(f.left), Right = ToBlocks(f.right) });
             }
             System.IO.File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(floors));
         }
@@ -219,9 +219,9 @@ internal static class WindowCache
             // The file is written by Save, so the list order is the floor order.
             var floors = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<Floor>>(System.IO.File.ReadAllText(file));
             if (floors == null) return false;
-            var net = new Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVFloor>();
-            foreach (var f in floors) net.Add(new() { front = In(f.Front), back = In(f.Back), left = In(f.Left), right = In(f.Right) });
-            preset.sortedWindows = net;
+            var sortedWindows = new Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVFloor>();
+            foreach (var f in floors) sortedWindows.Add(new() { front = FromBlocks(f.Front), back = FromBlocks(f.Back), left = FromBlocks(f.Left), right = FromBlocks(f.Right) });
+            preset.sortedWindows = sortedWindows;
             return true;
         }
         catch (System.Exception ex)
@@ -281,13 +281,13 @@ internal static class WindowFinder
             // Integer halves: a 5-wide area starting at x = 10 has its centre at 12.
             var centre = (minX + size.Item1 / 2, minY + size.Item2 / 2);
             // Areas whose centre isn't on any triangle of the model are dropped.
-            if (!At(centre.Item1 / (float)w, centre.Item2 / (float)h, v, uv, n, tris, out var p, out var nn)) continue;
+            if (!At(centre.Item1 / (float)w, centre.Item2 / (float)h, v, uv, n, tris, out var p, out var faceNormal)) continue;
             // The pixel to the right gives a second model point; off the model both points are the
             // same.
             if (!At((centre.Item1 + 1) / (float)w, centre.Item2 / (float)h, v, uv, n, tris, out var p2, out _)) p2 = p;
             // The face points along whichever of x or z is larger; on a tie it is x, and y is
             // ignored.
-            var side = Math.Abs(nn.z) > Math.Abs(nn.x) ? (0, nn.z > 0 ? 1 : -1) : (nn.x > 0 ? 1 : -1, 0);
+            var side = Math.Abs(faceNormal.z) > Math.Abs(faceNormal.x) ? (0, faceNormal.z > 0 ? 1 : -1) : (faceNormal.x > 0 ? 1 : -1, 0);
             list.Add(new Window { Origin = (minX, minY), Size = size, Centre = centre, Left = p, Right = p2,
                 Floor = (int)System.Math.Floor(p.y / StoreyHeight), Side = side });
         }
@@ -340,7 +340,7 @@ internal static class WindowFinder
         // Floors start at 1; windows on floor 0 or below are never placed.
         int floors = 0;
         foreach (var w in windows) floors = Math.Max(floors, w.Floor);
-        var net = new Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVFloor>();
+        var sortedWindows = new Il2CppSystem.Collections.Generic.List<BuildingPreset.WindowUVFloor>();
         int total = 0;
         // Every floor up to the highest gets an entry, even one with no windows, so list index f -
         // 1 is floor f.
@@ -370,9 +370,9 @@ internal static class WindowFinder
                     total++;
                 }
             }
-            net.Add(floor);
+            sortedWindows.Add(floor);
         }
-        preset.sortedWindows = net;
+        preset.sortedWindows = sortedWindows;
         return total;
     }
 }

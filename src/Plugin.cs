@@ -30,7 +30,7 @@ public class Plugin : BasePlugin
     public const string Name = "CustomBuildings";
     public const string Version = "1.0.0";
 
-    internal static new ManualLogSource L = null!;
+    internal static ManualLogSource L = null!;
     internal static string ModDir = null!;
 
     internal static ConfigEntry<bool> ExportOnStart = null!;
@@ -116,7 +116,7 @@ public class Plugin : BasePlugin
             "Write an [edge] report about the city's edge and the sea to the log when a city loads, and let Ctrl+Shift+9 log the heights where you stand (for building a pier). Turn off when not needed.");
 
         // The Buildings folder must exist before ReadFiles looks inside it.
-        Directory.CreateDirectory(Path.Combine(ModDir, "Buildings"));
+        Directory.CreateDirectory(Path.Combine(ModDir, ModPaths.BuildingsDir));
 
         ContentLoader.ReadFiles();
 
